@@ -1,0 +1,18 @@
+using Model;
+using System.Data.SqlClient;
+using System.Net.Http;
+using Docgen.Dal.Models;
+using Newtonsoft.Json;
+
+namespace OnDocAPI_NetFramework.Helper
+{
+    public class DBHelper
+    {
+
+        private string connectionstring = "";
+        public DBHelper(string connectionstring)
+        {
+            this.connectionstring = connectionstring;
+        }
+    }
+}
