@@ -61,6 +61,6 @@ namespace OnDocAPI_NetFramework {
         /// Auto-generated field.
         /// To modify move field declaration from designer file to code-behind file.
         /// </remarks>
-        protected global::System.Web.UI.HtmlControls.HtmlIframe pdfFrame;
+        protected global::System.Web.UI.HtmlControls.HtmlGenericControl pdfFrame;
     }
 }

@@ -1,8 +1,8 @@
 using Database;
 using DOCGEN;
-using Helper;
 using Model;
 using Model.OnBaseDocUpload;
+using attribute = Model.OnBaseDocUpload.attribute;
 using Newtonsoft.Json;
 using SecuringWebApiUsingApiKey.Middleware;
 using System;
@@ -20,7 +20,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.Http;
 using System.Web.Routing;
-using Database.Repository;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime;
 using System.Text.Json.Nodes;
@@ -30,7 +29,6 @@ using CSVNET;
 using DOCGEN.Klassen;
 using API_NetFramework.Models;
 using OnDocAPI_NetFramework.Helper;
-using Syncfusion.DocIO.Parser;
 
 namespace API_NetFramework.Controllers
 {

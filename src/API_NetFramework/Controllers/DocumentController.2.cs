@@ -1,10 +1,7 @@
-using API_NetFramework.Classes;
 using API_NetFramework.Models;
 using Database;
-using DocGenApi;
 using DocumentFormat.OpenXml.Office.CustomXsn;
 using DOCGEN;
-using iText.Kernel.Pdf;
 using Logging;
 using Microsoft.IdentityModel.Abstractions;
 using Microsoft.IdentityModel.Tokens;
@@ -13,7 +10,6 @@ using Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SecuringWebApiUsingApiKey.Middleware;
-using Syncfusion.OfficeChart;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,7 +23,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using static iText.Kernel.Pdf.Colorspace.PdfSpecialCs;
 
 namespace API_NetFramework.Controllers
 {
@@ -706,13 +701,6 @@ namespace API_NetFramework.Controllers
         }
 
 
-
-        [HttpPost]
-        [Route("API/CreateCLM")]
-        public async System.Threading.Tasks.Task<IHttpActionResult> CreateCLM()
-        {
-            return null;
-        }
 
         private void get_tabledata(string ifeldname, ref List<CLMDocItem> docitemlist, out string value, out string tablename)
         {

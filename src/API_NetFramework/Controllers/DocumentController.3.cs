@@ -6,7 +6,6 @@ using System.Web;
 using System.Web.Http;
 using API_NetFramework.Models;
 using Database;
-using Helper;
 using Model;
 using Newtonsoft.Json;
 using System.Configuration;

@@ -10,8 +10,6 @@ using System.Net.Configuration;
 using Model;
 using OnDocAPI_NetFramework.Helper;
 using System.Web.Http.Results;
-using API_NetFramework.Repositories;
-using API_NetFramework.Helpers;
 using System.Web;
 
 namespace API_NetFramework.Controllers

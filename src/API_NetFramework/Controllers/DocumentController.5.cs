@@ -228,7 +228,7 @@ namespace API_NetFramework.Controllers
                 d.Unterschrift_Links = "-1";
                 d.Unterschrift_Rechts = "-1";
             }
-            if (lagerdocuments.erstellungsart == Erstellungsart.mañana)
+            if (lagerdocuments.erstellungsart == Erstellungsart.PDF)
             {
                 d.Result_as_PDF = "True";
             }

@@ -1,5 +1,4 @@
 using Database;
-using Helper;
 using API_NetFramework.Models;
 using Logging;
 using Model;
@@ -18,14 +17,13 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Http;
-using Swashbuckle.Swagger.Annotations;
 using System.Net.Http;
 using System.Net.Mail;
 using SecuringWebApiUsingApiKey.Middleware;
 
 namespace API_NetFramework.Controllers
 {
-    public class DocumentController : ApiController
+    public partial class DocumentController : ApiController
     {
 
         private string guid = "";
@@ -38,7 +36,7 @@ namespace API_NetFramework.Controllers
         /// multi-document request) or EinzelDokument (a single document) is expected to be set; the
         /// doccreate != null branch decides which one drives the signature rows.
         /// </summary>
-        private void send_vs(ref Versandpaket vp, string mitarbeiternr, bool direktversenden, string url, string key, string dokumentid, string partnernr, DokumentCreate doccreate, ref APIErrorSimple apireturn, DocCreate EinzelDokument)
+        private void send_vs(ref Versandpaket vp, string mitarbeiternr, bool direktversenden, string url, string key, string dokumentid, string partnernr, DokumentCreate doccreate, ref APIErrorSimple apireturn, DocCreate EinzelDokument = null)
         {
             String vp_json = JsonConvert.SerializeObject(vp);
             DB db = new DB(connectionstring);

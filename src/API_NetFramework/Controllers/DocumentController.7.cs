@@ -1,14 +1,9 @@
 using Database;
-using Helper;
 using Logging;
 using Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SecuringWebApiUsingApiKey.Middleware;
-using Swashbuckle.Swagger;
-using Syncfusion.DocIO;
-using Syncfusion.DocIO.DLS;
-using Syncfusion.OfficeChart.Implementation;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -25,11 +20,7 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.UI;
 using System.Xml.Serialization;
-using Annotation = Model.Annotation;
 using CLMDocItem = Model.CLMDocItem;
-using Head = Model.Head;
-using Image = Model.Image;
-using Table = Model.Table;
 using NotImplementedException = System.NotImplementedException;
 using Exception = System.Exception;
 using File = System.IO.File;
@@ -44,6 +35,8 @@ namespace API_NetFramework.Controllers
         /// document type, fill each template field by its field class, verify, then generate. Any
         /// exception ends in a 400 with the exception message.
         /// </summary>
+        [HttpPost]
+        [Route("API/CreateCLM")]
         public async Task<IHttpActionResult> CreateCLM()
         {
             APIErrorSimple APIError = new APIErrorSimple();

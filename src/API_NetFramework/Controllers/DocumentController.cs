@@ -8,8 +8,6 @@ using System;
 using System.Configuration;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Syncfusion.DocIO;
-using Syncfusion.DocIO.DLS;
 using System.IO;
 using System.Linq;
 using System.Net;

@@ -102,14 +102,14 @@ namespace API_NetFramework.Controllers
                     ImageWidth = ImageORGWidth;
                     ImageHeight = ImageORGHeight;
                     Bitmap img = new Bitmap(image);
-                    resizedimage = ResizeImage(img, new Size(ImageHeight, ImageWidth));
+                    resizedimage = ResizeImage(img, new Size(ImageWidth, ImageHeight));
                     img = null;
                     break;
 
                 default:
 
                     Bitmap bitmap = new Bitmap(image);
-                    resizedimage = ResizeImage(bitmap, new Size(ImageHeight, ImageWidth));
+                    resizedimage = ResizeImage(bitmap, new Size(ImageWidth, ImageHeight));
                     bitmap = null;
 
                     break;

@@ -1,7 +1,6 @@
 using Model;
 using System.Data.SqlClient;
 using System.Net.Http;
-using Docgen.Dal.Models;
 using Newtonsoft.Json;
 
 namespace OnDocAPI_NetFramework.Helper

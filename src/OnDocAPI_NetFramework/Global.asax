@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="OnDocAPI_NetFramework.Global" Language="C#" %>

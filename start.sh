@@ -1,0 +1,45 @@
+#!/usr/bin/env bash
+# Starts the document service on this machine: the stand-ins in stubs/, then Mono's ASP.NET host
+# (fastcgi-mono-server4) with the web root as working directory, then nginx on 127.0.0.1 in front
+# of it. Build first (dotnet build OnDoc.sln). Ctrl-C stops everything it started.
+set -u
+root=$(cd "$(dirname "$0")" && pwd)
+web=$root/src/OnDocAPI_NetFramework
+port=${ONDOC_PORT:-8080}
+run=${ONDOC_RUN:-/tmp/ondoc-run}
+mkdir -p "$run/tmp"
+pids=()
+stop() { kill "${pids[@]}" 2>/dev/null; wait 2>/dev/null; exit 0; }
+trap stop INT TERM EXIT
+
+cat > "$run/nginx.conf" <<CONF
+daemon off;
+pid $run/nginx.pid;
+error_log $run/nginx-error.log;
+events {}
+http {
+  access_log off;
+  client_max_body_size 50m;
+  client_body_temp_path $run/tmp;
+  fastcgi_temp_path $run/tmp;
+  proxy_temp_path $run/tmp;
+  fastcgi_read_timeout 300;
+  server {
+    listen 127.0.0.1:$port;
+    root $web;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_pass 127.0.0.1:9000;
+    }
+  }
+}
+CONF
+
+(cd "$web" && MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9000 /printlog=False >"$run/mono.log" 2>&1) &
+pids+=($!)
+nginx -c "$run/nginx.conf" &
+pids+=($!)
+echo "OnDoc API: http://127.0.0.1:$port/"
+wait

@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using Xunit;
+
+namespace OnDoc.Tests
+{
+    // Starts the whole program with start.sh, as a user does, and stops it afterwards.
+    public sealed class ServiceFixture : IDisposable
+    {
+        public const string Host = "http://127.0.0.1:8080/";
+        public const string Key = "ondoc-own-key";
+        public string Root { get; }
+        public string WebRoot => Path.Combine(Root, "src", "OnDocAPI_NetFramework");
+        private readonly Process process;
+
+        public ServiceFixture()
+        {
+            Root = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            while (!File.Exists(Path.Combine(Root, "OnDoc.sln"))) Root = Path.GetDirectoryName(Root);
+            var psi = new ProcessStartInfo("bash", Path.Combine(Root, "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true };
+            process = Process.Start(psi);
+            using var client = Client();
+            var until = DateTime.Now.AddMinutes(3);
+            while (true)
+            {
+                try
+                {
+                    if ((int)client.GetAsync("API/CheckSignature?TGNummer=1").Result.StatusCode < 500) break;
+                }
+                catch (AggregateException) { }
+                if (DateTime.Now > until) throw new TimeoutException("the service did not start");
+                Thread.Sleep(1000);
+            }
+        }
+
+        public HttpClient Client(string key = Key)
+        {
+            var client = new HttpClient { BaseAddress = new Uri(Host), Timeout = TimeSpan.FromMinutes(3) };
+            if (key != null) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", key);
+            return client;
+        }
+
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
+}
