@@ -37,6 +37,11 @@ http {
 }
 CONF
 
+# SQL Server stand-in (stubs/SqlServer): a fresh database from the schema and seed at every start.
+dotnet "$root/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" 14330 "$run/ondoc.db" "$root/stubs/SqlServer/sql" >"$run/sqlserver.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 50); do (echo >/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
+
 (cd "$web" && MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9000 /printlog=False >"$run/mono.log" 2>&1) &
 pids+=($!)
 nginx -c "$run/nginx.conf" &

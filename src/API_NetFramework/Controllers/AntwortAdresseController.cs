@@ -152,7 +152,7 @@ namespace API_NetFramework.Controllers
         /// </summary>
         /// <param name="tgnummer">tgnummer</param>
         [HttpGet]
-        [Route("API/ntwortAdresse/GetAllMitarbeiterByTGNummer")]
+        [Route("API/AntwortAdresse/GetAllMitarbeiterByTGNummer")]
         public IHttpActionResult GetAllMitarbeiterByTGNummer(string tgnummer, string OutFormat = "JSON")
         {
             IHttpActionResult retvalue = null;

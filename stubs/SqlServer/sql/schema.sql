@@ -1,0 +1,38 @@
+-- The service's tables, in SQL Server types (the stand-in maps them onto SQLite). Where the code
+-- writes rows by column index, the column order is the one it implies.
+CREATE TABLE partner (nrpar00 int PRIMARY KEY, name nvarchar(200), vorname nvarchar(200), strasse nvarchar(200), plz nvarchar(20), ort nvarchar(100), bpnummer nvarchar(50), personnummer nvarchar(50), kurzname nvarchar(200));
+CREATE TABLE mitarbeiter (mitarbeiternr int PRIMARY KEY, tgnummer nvarchar(50), name nvarchar(100), vorname nvarchar(100), email nvarchar(200), aktiv bit);
+CREATE TABLE profil (id INTEGER PRIMARY KEY AUTOINCREMENT, mitarbeiternr int, team int, standard bit, aktiv bit);
+CREATE TABLE team (teamnr int PRIMARY KEY, bezeichnung nvarchar(100), standard bit);
+CREATE TABLE Antwortadresse (id INTEGER PRIMARY KEY AUTOINCREMENT, bezeichnung nvarchar(200), strasse nvarchar(200), plz nvarchar(20), ort nvarchar(100), standard bit);
+CREATE TABLE AntwortAdresse_Mitarbeiter (id INTEGER PRIMARY KEY AUTOINCREMENT, mitarbeiternr int, tgnummer nvarchar(50), bezeichnung nvarchar(200), strasse nvarchar(200), plz nvarchar(20), ort nvarchar(100), aktiv bit);
+CREATE TABLE physischesarchiv (physischesarchivnr int PRIMARY KEY, beschreibung nvarchar(100));
+CREATE TABLE office_vorlage (office_vorlagenr int PRIMARY KEY, bezeichnung nvarchar(200), kopfzeile_generieren bit, bcpt int, bcpl int, bcw int, bch int, bchorizontal int, barcodetype nvarchar(10), datamatrixcontent nvarchar(200), vorlage varbinary(max));
+CREATE TABLE dokumenttyp (dokumenttypnr int PRIMARY KEY, bezeichnung nvarchar(200), office_vorlagenr int, physisches_archiv int, vertrag bit, erstellunginoffice bit, versandstrasse_moeglich bit, versandstrasse_firstdoc bit, onbase_dokumenttyp nvarchar(200), logo_top int, logo_left int, logo_width int, logo_height int);
+CREATE TABLE dokumenttyp_feld (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, feldname nvarchar(100), quelle nvarchar(100), aktiv int);
+CREATE TABLE dokumenttyp_BP_Person_Erstellung (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, bp bit, person bit);
+CREATE TABLE OnDocBarcodeMpping (id INTEGER PRIMARY KEY AUTOINCREMENT, orig_bcpt int, orig_bcpl int, orig_bcw int, orig_bch int, bcpt int, bcpl int, bcw int, bch int, bchorizontal int);
+CREATE TABLE ondoc_appparams (id INTEGER PRIMARY KEY AUTOINCREMENT, barcodefont nvarchar(100), barcodefontsize int, Zusatzfont nvarchar(100), ZusatzfontSize int, barcodetextposition nvarchar(20));
+CREATE TABLE ondoc_api_tagformat (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, APITag nvarchar(100), Format nvarchar(400), aktiv bit);
+CREATE TABLE key_tabelle (tabelle nvarchar(50) PRIMARY KEY, wert bigint);
+CREATE TABLE dokument (dokumentid nvarchar(50) PRIMARY KEY, dokumenttypnr int, office_vorlagenr int, nrpar00 int, bezeichnung nvarchar(400), dokumentdatum nvarchar(30), ersteller int, verantwortlich int, zustaendig int, team int, unterschriftlinks int, unterschriftrechts int, dokumentname nvarchar(200), status int, toapprove bit, approved bit, approval1 int, approval2 int, signiert bit, abgeschlossen bit, abgeschlossen_am datetime, archiviert bit, aktiv bit, erstellt_am datetime);
+CREATE TABLE Doks (DokumentID nvarchar(50) PRIMARY KEY, dokument varbinary(max), erstellt_am datetime);
+CREATE TABLE barcodeetikette (barcodenr INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), erstellt_am datetime);
+CREATE TABLE dokument_Bewilligung (id INTEGER PRIMARY KEY AUTOINCREMENT, bewilligungid nvarchar(50), dokumentid nvarchar(50), mitarbeiternr int, seite nvarchar(10), bewilligt bit, erstellt_am datetime);
+CREATE TABLE dokument_information_wert (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), vorlagenfeldnr int, wert nvarchar(max), erstellt_am datetime);
+CREATE TABLE OnDoc_API_Dokumentreferenz (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), referenz nvarchar(200), erstellt_am datetime);
+CREATE TABLE OnDoc_IL_Log (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(100), ilresponse nvarchar(max), error bit, erstellt_am datetime);
+CREATE TABLE Ondoc_Versandstrasse_Paket (id INTEGER PRIMARY KEY AUTOINCREMENT, ersteller nvarchar(50), Paket nvarchar(max), aktiv bit, versandoption nvarchar(50), Bemerkung nvarchar(400), Signed bit, versendet bit, versendet_am datetime, fehler bit, fehlerdatum datetime, fehlerbeschreibung nvarchar(max), erstellt_am datetime);
+CREATE TABLE ondoc_versandstrasse_paket_dokumentid (id INTEGER PRIMARY KEY AUTOINCREMENT, couvert_id int, dokumentid nvarchar(50), aktiv bit);
+CREATE TABLE OnDoc_Prov_VersandstrasseDokument (id INTEGER PRIMARY KEY AUTOINCREMENT, paketid int, dokumentid nvarchar(50), pdfdokument nvarchar(max), aktiv bit);
+CREATE TABLE ondoc_prov_versandstrassepaket (id INTEGER PRIMARY KEY AUTOINCREMENT, paketid int, erstellt_am datetime, unterschriftlinks nvarchar(50), links_geprueft int, links_geprueft_am datetime, unterschriftrechts nvarchar(50), rechts_geprueft int, rechts_geprueft_am datetime, aktiv bit, verantwortlich nvarchar(50), partnernr nvarchar(50), bezeichnung nvarchar(400));
+CREATE TABLE Versandstrasse_Protokoll (id INTEGER PRIMARY KEY AUTOINCREMENT, tgnummer nvarchar(50), partnernr nvarchar(50), gasadresse nvarchar(400), versandoption nvarchar(50), dokumente nvarchar(max), paketid nvarchar(50), handle nvarchar(100), erstellt_am datetime);
+CREATE TABLE ondoc_mailtemplate (mailid int PRIMARY KEY, betreff nvarchar(400), text nvarchar(max), aktiv bit);
+CREATE TABLE ondoc_clm_dokumenttyp_mapping (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypalt int, dokumenttypneu int, aktiv bit);
+CREATE TABLE ondoc_clm_vorlagenfeld (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, ess_feldname nvarchar(400), ess_feldname2 nvarchar(400), feldname nvarchar(100), ess_field_class_id nvarchar(10), beginntextmarke nvarchar(100), endetextmarke nvarchar(100), ess_img_top nvarchar(20), ess_img_left nvarchar(20), ess_img_width nvarchar(20), ess_img_height nvarchar(20), aktiv bit);
+CREATE TABLE ondoc_clm_wert (id INTEGER PRIMARY KEY AUTOINCREMENT, fieldtype nvarchar(50), inputvalue nvarchar(400), outputvalue nvarchar(400));
+CREATE TABLE ondoc_clm_dokumente (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), clmdokumentid nvarchar(100), erstellt_am datetime, aktiv bit, archivstatus nvarchar(50), archiviert bit, json nvarchar(max), guid nvarchar(100), archiviert_am datetime);
+CREATE TABLE ondoc_clm_werte (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), funktion nvarchar(100), wert nvarchar(max));
+CREATE TABLE OnDoc_CLM_Update_PDF_Document_Fields (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr nvarchar(20), feldname nvarchar(100));
+CREATE TABLE ProvDokuments (ProvDokumentid nvarchar(100) PRIMARY KEY, JavaScriptObject nvarchar(max));
+CREATE TABLE _OnDoc_API_TestScripts (id nvarchar(100) PRIMARY KEY, JsonObjekt nvarchar(max));
