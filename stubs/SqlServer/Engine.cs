@@ -50,7 +50,9 @@ public class Engine
             else cur.Append(ch);
         }
         list.Add(cur.ToString());
-        return list.Where(s => s.Trim() != "").Select(s => s.Trim()).ToList();
+        // SqlClient appends "SET FMTONLY OFF" to a schema query without a separator.
+        return list.SelectMany(s => Regex.Split(s, @"(?=\bSET\s+(?:FMTONLY|NO_BROWSETABLE)\b)", I))
+            .Where(s => s.Trim() != "").Select(s => s.Trim()).ToList();
     }
 
     public static string Translate(string sql)
@@ -80,6 +82,7 @@ public class Engine
     public void Execute(Session s, string sql, Dictionary<string, object> pars, TdsWriter w, bool inProc)
     {
         int done = inProc ? 0xFF : 0xFD;
+        if (Environment.GetEnvironmentVariable("TDS_TRACE") == "1") Console.Error.WriteLine(sql + " <- " + string.Join(", ", pars.Select(p => p.Key + "=" + p.Value)));
         // IF EXISTS (...) UPDATE ... ELSE INSERT ...
         var ifExists = Regex.Match(StripComments(sql).Trim(), @"^IF\s+EXISTS\s*\((.*?)\)\s*(UPDATE\b.*?)\s+ELSE\s+(INSERT\b.*)$", I);
         var statements = Split(sql);
@@ -99,6 +102,7 @@ public class Engine
             }
             catch (Exception e)
             {
+                Console.Error.WriteLine(e.Message + " in: " + statements[i]);
                 w.Error(e.Message);
                 w.Done(done, 2 | (inProc ? 1 : 0), 0);
                 return;
@@ -153,7 +157,7 @@ public class Engine
             string decl = schema.Rows[c]["BaseColumnName"] is string b && b != "" ? r.GetDataTypeName(c).ToLowerInvariant() : "";
             kinds[c] = KindOf(decl, rows.Select(x => x[c]));
             bool identity = schema.Rows[c]["IsAutoIncrement"] is true;
-            meta.I32(0); meta.U16(0x01 | (identity ? 0x10 : 0x04));
+            meta.I32(0); meta.U16(0x01 | (identity ? 0x10 : 0x08));
             switch (kinds[c])
             {
                 case Kind.I4: meta.B(0x26); meta.B(4); break;
