@@ -147,7 +147,7 @@ namespace Database
             add_parameter("@team", d.Team);
             add_parameter("@unterschrift_links", d.Unterschrift_Links);
             add_parameter("@unterschrift_rechts", d.Unterschrift_Rechts);
-            add_parameter("@dokumentname", dokumentid + (d.Result_as_PDF == "True" ? "" : ".docx"));
+            add_parameter("@dokumentname", dokumentid + (d.Result_as_PDF == "True" ? ".pdf" : ".docx"));
             Exec_SQL("INSERT INTO dokument (dokumentid, dokumenttypnr, office_vorlagenr, nrpar00, bezeichnung, dokumentdatum, ersteller, verantwortlich, zustaendig, team, unterschriftlinks, unterschriftrechts, dokumentname, status, toapprove, approved, approval1, approval2, signiert, abgeschlossen, aktiv, erstellt_am) " +
                 "VALUES (@dokumentid, @dokumenttypnr, @office_vorlagenr, @nrpar00, @bezeichnung, @dokumentdatum, @ersteller, @verantwortlich, @zustaendig, @team, @unterschrift_links, @unterschrift_rechts, @dokumentname, 0, 0, 0, 0, 0, 0, 0, 1, getdate())");
             return dokumentid;

@@ -26,13 +26,14 @@ public class Engine
         db = new SqliteConnection("Data Source=" + dbFile);
         db.Open();
         db.CreateFunction("BinaryToBase64", (byte[] b) => b == null ? null : Convert.ToBase64String(b));
+        db.CreateFunction("ReadFile", (string f) => File.ReadAllBytes(Path.Combine(sqlDir, f)));
         procedureDir = Path.Combine(sqlDir, "procedures");
         // Text compares case-insensitively, as with SQL Server's default collation.
         string schema = Regex.Replace(File.ReadAllText(Path.Combine(sqlDir, "schema.sql")), @"\(\s*max\s*\)", "(2147483647)", I);
         schema = Regex.Replace(schema, @"\b(n?varchar\s*\(\s*\d+\s*\))", "$1 COLLATE NOCASE", I);
         foreach (var sql in new[] { schema, File.ReadAllText(Path.Combine(sqlDir, "seed.sql")) })
             foreach (var st in Split(sql))
-                new SqliteCommand(Translate(st), db).ExecuteNonQuery();
+                new SqliteCommand(st, db).ExecuteNonQuery();
     }
 
     private static string StripComments(string sql) => Regex.Replace(sql, @"--[^\n]*", "");
@@ -46,7 +47,13 @@ public class Engine
         foreach (char ch in StripComments(sql))
         {
             if (ch == '\'') quoted = !quoted;
-            if (ch == ';' && !quoted) { list.Add(cur.ToString()); cur.Clear(); }
+            if (ch == ';' && !quoted)
+            {
+                // a trigger's body ends with END and holds statements of its own
+                if (Regex.IsMatch(cur.ToString(), @"^\s*END\s*$", I) && list.Count > 0) list[^1] += ";" + cur;
+                else list.Add(cur.ToString());
+                cur.Clear();
+            }
             else cur.Append(ch);
         }
         list.Add(cur.ToString());
@@ -62,6 +69,7 @@ public class Engine
         sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "datetime('now','localtime')", I);
         sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", I);
         sql = Regex.Replace(sql, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", I);
+        sql = Regex.Replace(sql, @"\b(\d+)(and|or)\b", "$1 $2", I);
         sql = Regex.Replace(sql, @"\+\s*'", "|| '");
         sql = Regex.Replace(sql, @"'\s*\+", "' ||");
         var top = Regex.Match(sql, @"\bTOP\s*\(?\s*(\d+)\s*\)?\s", I);

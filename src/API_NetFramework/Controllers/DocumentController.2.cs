@@ -291,7 +291,7 @@ namespace API_NetFramework.Controllers
                         dr["notiz"] = "API-Dokument zur Unterzeichnung";
                         db.daten.Tables[0].Rows.Add(dr);
                         db.Update_Data();
-                        db.Get_Tabledata("Select top 1 bewilligungid from dokumenet_bewillung where dokumentid='" + sqlvalue(dokumentid) + "' order by id desc", false, true, null);
+                        db.Get_Tabledata("Select top 1 bewilligungid from dokument_Bewilligung where dokumentid='" + sqlvalue(dokumentid) + "' order by id desc", false, true, null);
                         string bwid = (db.dsdaten.Tables[0].Rows[0][0].ToString());
                         send_mail(20, manr.ToString(), "", "", dokumentid, "", "OnDoc", bwid);
                     }

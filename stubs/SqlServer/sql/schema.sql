@@ -12,13 +12,14 @@ CREATE TABLE dokumenttyp (dokumenttypnr int PRIMARY KEY, bezeichnung nvarchar(20
 CREATE TABLE dokumenttyp_feld (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, feldname nvarchar(100), quelle nvarchar(100), aktiv int);
 CREATE TABLE dokumenttyp_BP_Person_Erstellung (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, bp bit, person bit);
 CREATE TABLE OnDocBarcodeMpping (id INTEGER PRIMARY KEY AUTOINCREMENT, orig_bcpt int, orig_bcpl int, orig_bcw int, orig_bch int, bcpt int, bcpl int, bcw int, bch int, bchorizontal int);
-CREATE TABLE ondoc_appparams (id INTEGER PRIMARY KEY AUTOINCREMENT, barcodefont nvarchar(100), barcodefontsize int, Zusatzfont nvarchar(100), ZusatzfontSize int, barcodetextposition nvarchar(20));
+CREATE TABLE ondoc_appparams (id INTEGER PRIMARY KEY AUTOINCREMENT, barcodefont nvarchar(100), barcodefontsize int, Zusatzfont nvarchar(100), ZusatzfontSize int, barcodetextposition nvarchar(20), datamatrixcontent nvarchar(100), datamatrixsize int);
 CREATE TABLE ondoc_api_tagformat (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumenttypnr int, APITag nvarchar(100), Format nvarchar(400), aktiv bit);
 CREATE TABLE key_tabelle (tabelle nvarchar(50) PRIMARY KEY, wert bigint);
 CREATE TABLE dokument (dokumentid nvarchar(50) PRIMARY KEY, dokumenttypnr int, office_vorlagenr int, nrpar00 int, bezeichnung nvarchar(400), dokumentdatum nvarchar(30), ersteller int, verantwortlich int, zustaendig int, team int, unterschriftlinks int, unterschriftrechts int, dokumentname nvarchar(200), status int, toapprove bit, approved bit, approval1 int, approval2 int, signiert bit, abgeschlossen bit, abgeschlossen_am datetime, archiviert bit, aktiv bit, erstellt_am datetime);
 CREATE TABLE Doks (DokumentID nvarchar(50) PRIMARY KEY, dokument varbinary(max), erstellt_am datetime);
 CREATE TABLE barcodeetikette (barcodenr INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), erstellt_am datetime);
-CREATE TABLE dokument_Bewilligung (id INTEGER PRIMARY KEY AUTOINCREMENT, bewilligungid nvarchar(50), dokumentid nvarchar(50), mitarbeiternr int, seite nvarchar(10), bewilligt bit, erstellt_am datetime);
+CREATE TABLE dokument_Bewilligung (id INTEGER PRIMARY KEY AUTOINCREMENT, bewilligungid int, dokumentid nvarchar(50), mitarbeiter_bewilligung int, bewilligt bit, abgelehnt bit, bewilligungstyp int, erstellt_am datetime, mutiert_am datetime, mutierer int, aktiv bit, notiz nvarchar(400));
+CREATE TRIGGER dokument_bewilligung_id AFTER INSERT ON dokument_Bewilligung BEGIN UPDATE dokument_Bewilligung SET bewilligungid = new.id WHERE id = new.id; END;
 CREATE TABLE dokument_information_wert (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), vorlagenfeldnr int, wert nvarchar(max), erstellt_am datetime);
 CREATE TABLE OnDoc_API_Dokumentreferenz (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(50), referenz nvarchar(200), erstellt_am datetime);
 CREATE TABLE OnDoc_IL_Log (id INTEGER PRIMARY KEY AUTOINCREMENT, dokumentid nvarchar(100), ilresponse nvarchar(max), error bit, erstellt_am datetime);

@@ -30,12 +30,24 @@ INSERT INTO dokumenttyp_feld (dokumenttypnr, feldname, quelle, aktiv) VALUES (1,
 INSERT INTO dokumenttyp_feld (dokumenttypnr, feldname, quelle, aktiv) VALUES (1, 'Partner', 'PartnerName', 1);
 INSERT INTO dokumenttyp_feld (dokumenttypnr, feldname, quelle, aktiv) VALUES (1, 'Verantwortlich', 'Verantwortlich', 1);
 INSERT INTO dokumenttyp_feld (dokumenttypnr, feldname, quelle, aktiv) VALUES (1, 'DokumentID', 'Dokumentid', 1);
-INSERT INTO ondoc_appparams (barcodefont, barcodefontsize, Zusatzfont, ZusatzfontSize, barcodetextposition) VALUES ('Arial', 8, 'Arial', 8, 'unten');
+INSERT INTO ondoc_appparams (barcodefont, barcodefontsize, Zusatzfont, ZusatzfontSize, barcodetextposition, datamatrixcontent, datamatrixsize) VALUES ('DejaVu Sans', 8, 'DejaVu Sans', 8, 'unten', 'EDOKA', 60);
 INSERT INTO ondoc_api_tagformat (dokumenttypnr, APITag, Format, aktiv) VALUES (1, 'Betrag', 'CHF &value&', 1);
 INSERT INTO key_tabelle VALUES ('Dokument', 1000);
 INSERT INTO dokument (dokumentid, dokumenttypnr, office_vorlagenr, nrpar00, bezeichnung, dokumentdatum, ersteller, verantwortlich, team, dokumentname, status, aktiv, erstellt_am) VALUES ('OFFEDK00800000000999', 1, 101, 4711, 'Seed-Brief', '01.12.2026', 1001, 1001, 10, 'OFFEDK00800000000999.docx', 0, 1, '2026-12-01 10:00:00');
 INSERT INTO barcodeetikette (dokumentid, erstellt_am) VALUES ('EDK-ETIKETTE-1', '2026-12-01 10:00:00');
 INSERT INTO ondoc_mailtemplate VALUES (20, 'Dokument zur Bewilligung: &dokid&', 'Guten Tag<br>Das Dokument &dokid& von &absender& wartet auf Ihre Bewilligung (Bewilligung &bewilligungid&).', 1);
 INSERT INTO ondoc_mailtemplate VALUES (21, 'Versandpaket zur Prüfung: &dokid&', 'Guten Tag<br>Das Versandpaket &dokid& wartet auf Ihre Unterschriftenprüfung.', 0);
-INSERT INTO ondoc_clm_dokumenttyp_mapping (dokumenttypalt, dokumenttypneu, aktiv) VALUES (900, 10, 1);
-INSERT INTO _OnDoc_API_TestScripts VALUES ('demo', '{"Dokumenttyp":"900","Id":"CLM-DEMO-1","Produkt":"Hypothek"}');
+
+INSERT INTO _OnDoc_API_TestScripts VALUES ('demo', '{"Dokumenttyp":"10","Id":"CLM-DEMO-1","Bp":{"Partnernummer":"4711"},"Produkt":"Hypothek","Kunde":{"Name":"Muster AG"},"Zins":"1.25","Waehrung":"CHF","Vertragsnummer":"12345","Kompetenzen":[{"Name":"Andrea Muster","Funktion":"Beraterin"},{"Name":"Beat Keller","Funktion":"Kredit"}]}');
+UPDATE office_vorlage SET vorlage = ReadFile('templates/brief.docx') WHERE office_vorlagenr IN (101, 102);
+UPDATE office_vorlage SET vorlage = ReadFile('templates/clm.docx') WHERE office_vorlagenr = 110;
+INSERT INTO dokumenttyp_BP_Person_Erstellung (dokumenttypnr, bp, person) VALUES (10, 1, 0);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Kunde.Name', '', 'Kunde', '1', 'Kunde', 'Kunde', 1);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Produkt', '$.Produkt;=;Hypothek;FIX|''Hypothekarvertrag''', 'Produkt', '1', 'Produkt', 'Produkt', 1);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Zins', '$.Zins;contains;.;REPLACE|''.''|'',''', 'Zins', '1', 'Zins', 'Zins', 1);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Vertragsnummer', '', 'Pruefziffer', '18', 'Pruefziffer', 'Pruefziffer', 1);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '@T:Kompetenzen:Name,Funktion', '', 'Kompetenzen', '1', 'Kompetenzen', 'Kompetenzen', 1);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, ess_img_top, ess_img_left, ess_img_width, ess_img_height, aktiv) VALUES (10, '', '', 'Logo', '11', 'Logo', '', '20', '420', '120', '40', 1);
+INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Waehrung', '', 'Waehrung', '7', 'Waehrung', 'Waehrung', 1);
+INSERT INTO ondoc_clm_wert (fieldtype, inputvalue, outputvalue) VALUES ('7', 'CHF', 'Schweizer Franken');
+INSERT INTO dokumenttyp_feld (dokumenttypnr, feldname, quelle, aktiv) SELECT t.dokumenttypnr, f.feldname, f.quelle, f.aktiv FROM dokumenttyp t, dokumenttyp_feld f WHERE t.dokumenttypnr IN (2, 3, 4) AND f.dokumenttypnr = 1;
