@@ -44,6 +44,17 @@ namespace OnDoc.Tests
             return client;
         }
 
+        // What the SQL Server stand-in stores, read from its SQLite file to check a job's effect.
+        public object Scalar(string sql, params (string name, object value)[] args)
+        {
+            using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=/tmp/ondoc-run/ondoc.db");
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = sql;
+            foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v);
+            return cmd.ExecuteScalar();
+        }
+
         public void Dispose()
         {
             process.Kill(true);

@@ -429,7 +429,7 @@ namespace API_NetFramework.Controllers
                 // Packages without a dispatch option go out as B1_Post.
                 if (string.IsNullOrEmpty(paket.VersandOption))
                 {
-                    paket.VersandOption = "B1_Post";
+                    paket.VersandOption = "B1_POST";
                 }
 
                 APIDocLog.Info("Input Json", "CreateDoks", guid, result);
