@@ -42,7 +42,12 @@ dotnet "$root/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" 14330 "$run/ondoc
 pids+=($!)
 for _ in $(seq 50); do (echo >/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
 
-(cd "$web" && MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9000 /printlog=False >"$run/mono.log" 2>&1) &
+# Archive upload stand-in (stubs/OnBaseIL): the IL* settings point at it.
+rm -rf "$run/archiv"
+dotnet "$root/stubs/OnBaseIL/bin/Debug/net10.0/OnBaseIL.dll" 8091 "$run/archiv" >"$run/onbaseil.log" 2>&1 &
+pids+=($!)
+
+(cd "$web" && LANG=de_CH.UTF-8 MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9000 /printlog=False >"$run/mono.log" 2>&1) &
 pids+=($!)
 nginx -c "$run/nginx.conf" &
 pids+=($!)
