@@ -41,6 +41,18 @@ namespace DOCGEN.Klassen
 
     public class DocGen
     {
-        public string geneate_dummy_pdf(string text) => throw new NotImplementedException();
+        // A one-page PDF that shows the text.
+        public string geneate_dummy_pdf(string text)
+        {
+            using (var ms = new MemoryStream())
+            {
+                var doc = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4);
+                iTextSharp.text.pdf.PdfWriter.GetInstance(doc, ms);
+                doc.Open();
+                doc.Add(new iTextSharp.text.Paragraph(text));
+                doc.Close();
+                return Convert.ToBase64String(ms.ToArray());
+            }
+        }
     }
 }
