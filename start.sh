@@ -37,6 +37,11 @@ http {
 }
 CONF
 
+# PDFViewer.aspx checks its Windows path as one file name in the web root, then streams it with
+# the backslashes read as folders: D:/apps/ondoc/admintemp/vp.pdf links back to that file.
+mkdir -p "$web/D:/apps/ondoc/admintemp"
+ln -sfn '../../../../D:\apps\ondoc\admintemp\vp.pdf' "$web/D:/apps/ondoc/admintemp/vp.pdf"
+
 # SQL Server stand-in (stubs/SqlServer): a fresh database from the schema and seed at every start.
 dotnet "$root/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" 14330 "$run/ondoc.db" "$root/stubs/SqlServer/sql" >"$run/sqlserver.log" 2>&1 &
 pids+=($!)

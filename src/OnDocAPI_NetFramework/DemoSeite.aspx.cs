@@ -84,7 +84,7 @@ namespace OnDocAPI_NetFramework
 
         protected void OpenPage2(object sender, EventArgs e)
         {
-            Response.Redirect("/jsonviewer.aspx");
+            Response.Redirect("/dt.aspx");
         }
     }
 
