@@ -52,6 +52,12 @@ rm -rf "$run/archiv"
 dotnet "$root/stubs/OnBaseIL/bin/Debug/net10.0/OnBaseIL.dll" 8091 "$run/archiv" >"$run/onbaseil.log" 2>&1 &
 pids+=($!)
 
+# Mail server stand-in (stubs/Smtp) on port 25; the code's host name smtp.mail.example points here.
+grep -q "smtp.mail.example" /etc/hosts || echo "127.0.0.1 smtp.mail.example" >>/etc/hosts
+rm -rf "$run/mail"
+dotnet "$root/stubs/Smtp/bin/Debug/net10.0/Smtp.dll" 25 "$run/mail" >"$run/smtp.log" 2>&1 &
+pids+=($!)
+
 (cd "$web" && LANG=de_CH.UTF-8 MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9000 /printlog=False >"$run/mono.log" 2>&1) &
 pids+=($!)
 nginx -c "$run/nginx.conf" &
