@@ -90,7 +90,6 @@ public class Engine
     public void Execute(Session s, string sql, Dictionary<string, object> pars, TdsWriter w, bool inProc)
     {
         int done = inProc ? 0xFF : 0xFD;
-        if (Environment.GetEnvironmentVariable("TDS_TRACE") == "1") Console.Error.WriteLine(sql + " <- " + string.Join(", ", pars.Select(p => p.Key + "=" + p.Value)));
         // IF EXISTS (...) UPDATE ... ELSE INSERT ...
         var ifExists = Regex.Match(StripComments(sql).Trim(), @"^IF\s+EXISTS\s*\((.*?)\)\s*(UPDATE\b.*?)\s+ELSE\s+(INSERT\b.*)$", I);
         var statements = Split(sql);

@@ -426,7 +426,7 @@ namespace API_NetFramework.Controllers
 
                 mailbody = "Guten Tag<br><br>Dokumentpaket " + paket.Paketbezeichnung + " ";
 
-                // Packages without a dispatch option go out as B1_Post.
+                // Packages without a dispatch option go out as B1_POST.
                 if (string.IsNullOrEmpty(paket.VersandOption))
                 {
                     paket.VersandOption = "B1_POST";
