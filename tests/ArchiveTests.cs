@@ -28,7 +28,7 @@ namespace OnDoc.Tests
             return c.GetAsync(url).Result;
         }
 
-        private static JsonElement Upload(string handle) => JsonDocument.Parse(File.ReadAllText(Path.Combine(Archive, handle + ".json"))).RootElement;
+        internal static JsonElement Upload(string handle) => JsonDocument.Parse(File.ReadAllText(Path.Combine(Archive, handle + ".json"))).RootElement;
 
         private string Handle(string dokumentid) => (string)svc.Scalar("SELECT ilresponse FROM OnDoc_IL_Log WHERE dokumentid = @d AND error = 0 ORDER BY id DESC", ("@d", dokumentid));
 

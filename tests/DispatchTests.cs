@@ -24,7 +24,6 @@ namespace OnDoc.Tests
         private long PaketOf(string reference) =>
             (long)svc.Scalar("SELECT id FROM Ondoc_Versandstrasse_Paket WHERE Paket LIKE @r", ("@r", "%\"ReferenceID\":\"" + reference + "\"%"));
 
-        private static JsonElement Upload(string handle) => JsonDocument.Parse(System.IO.File.ReadAllText("/tmp/ondoc-run/archiv/" + handle + ".json")).RootElement;
 
         [Fact]
         public void CreateDok_prepares_a_package_with_signature_check()
@@ -50,7 +49,7 @@ namespace OnDoc.Tests
             long paket = PaketOf(reference);
             Assert.Equal(1L, svc.Scalar("SELECT versendet FROM Ondoc_Versandstrasse_Paket WHERE id = @p", ("@p", paket)));
             string handle = (string)svc.Scalar("SELECT handle FROM Versandstrasse_Protokoll WHERE paketid = @p", ("@p", paket.ToString()));
-            var attributes = Upload(handle).GetProperty("attributes").EnumerateArray().ToDictionary(a => a.GetProperty("name").GetString(), a => a.GetProperty("value").GetString());
+            var attributes = ArchiveTests.Upload(handle).GetProperty("attributes").EnumerateArray().ToDictionary(a => a.GetProperty("name").GetString(), a => a.GetProperty("value").GetString());
             Assert.Equal("A_POST", attributes["O2O DistributionOption"]);
             Assert.Equal("true", attributes["O2O GasCouvert"]);
             Assert.Equal("C5", attributes["O2O GasSize"]);
