@@ -47,9 +47,10 @@ namespace OnDoc.Tests
             Assert.Contains("CHF 100.00", word);
             Assert.Contains("Muster AG", word);
             Assert.Contains("13.12.2026", word);
-            var pdf = PdfText(Post("API/CreateDok", Requests.Dok(("ResultFileType", "PDF"))).GetProperty("file").GetString());
+            var pdf = PdfText(Post("API/CreateDok", Requests.Dok(("ResultFileType", "PDF"), ("PartnerNr", "4712"), ("TGNrVerantwortlich", "u1002"))).GetProperty("file").GetString());
             Assert.Contains("CHF 100.00", pdf);
-            Assert.Contains("Muster AG", pdf);
+            Assert.Contains("Partner: Anna Beispiel", pdf);
+            Assert.Contains("Verantwortlich: Beat Keller", pdf);
             Assert.Contains("13.12.2026", pdf);
         }
 

@@ -84,9 +84,9 @@ namespace DOCGEN.Generator
                 case "DokumentDatum": return d.DokumentDatum;
                 case "Dokumentid": return d.Dokumentid;
                 case "PartnerNr": return d.PartnerNr;
-                case "PartnerName": return Lookup(db, "SELECT trim(ifnull(vorname, '') || ' ' || name) FROM partner WHERE nrpar00 = @nr", d.PartnerNr);
-                case "Verantwortlich": return Lookup(db, "SELECT vorname || ' ' || name FROM mitarbeiter WHERE mitarbeiternr = @nr", d.Verantwortlich);
-                case "Ersteller": return Lookup(db, "SELECT vorname || ' ' || name FROM mitarbeiter WHERE mitarbeiternr = @nr", d.Ersteller);
+                case "PartnerName": return Lookup(db, "SELECT ltrim(isnull(vorname, '') + ' ' + name) FROM partner WHERE nrpar00 = @nr", d.PartnerNr);
+                case "Verantwortlich": return Lookup(db, "SELECT vorname + ' ' + name FROM mitarbeiter WHERE mitarbeiternr = @nr", d.Verantwortlich);
+                case "Ersteller": return Lookup(db, "SELECT vorname + ' ' + name FROM mitarbeiter WHERE mitarbeiternr = @nr", d.Ersteller);
                 default: return "";
             }
         }
