@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
@@ -56,6 +57,9 @@ namespace OnDoc.Tests
             var wrong = Login("admin", "falsch");
             Assert.DoesNotContain("id=\"Button1\"", wrong);
             Assert.DoesNotContain("id=\"Button2\"", wrong);
+            string stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(svc.WebRoot, "App_Data/users.json"))).RootElement.EnumerateArray()
+                .First(u => u.GetProperty("UserID").GetString() == "admin").GetProperty("Password").GetString();
+            Assert.DoesNotContain("id=\"Button1\"", Login("admin", stored));
         }
 
         [Fact]
@@ -100,6 +104,8 @@ namespace OnDoc.Tests
             var r = c.PostAsync("api/json/GeneratePDF", Requests.Json(new { Key = "gp", Json = json })).Result;
             Assert.Equal("application/pdf", r.Content.Headers.ContentType.MediaType);
             Assert.Contains("Hypothekarvertrag", DocumentTests.PdfText(Convert.ToBase64String(r.Content.ReadAsByteArrayAsync().Result)));
+            var refused = c.PostAsync("api/json/GeneratePDF", Requests.Json(new { Key = "gp", Json = "{\"Id\":\"CLM-X\",\"Dokumenttyp\":\"77\"}" })).Result;
+            Assert.Equal(HttpStatusCode.BadGateway, refused.StatusCode);
         }
     }
 }

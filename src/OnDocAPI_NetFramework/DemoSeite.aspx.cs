@@ -48,7 +48,7 @@ namespace OnDocAPI_NetFramework
             string userId = txtUserID.Text.Trim();
             string password = txtPassword.Text.Trim();
 
-            User user = users.Find(u => u.UserID == userId && u.Password == password);
+            User user = users.Find(u => u.UserID == userId && PasswordMatches(u.Password, password));
 
             if (user != null)
             {
@@ -76,6 +76,17 @@ namespace OnDocAPI_NetFramework
             }
         }
 
+
+        // The user file keeps each password as "salt:hash" (Base64, PBKDF2 with SHA-256), not as plain text.
+        private static bool PasswordMatches(string stored, string password)
+        {
+            string[] parts = (stored ?? "").Split(':');
+            if (parts.Length != 2) return false;
+            using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(password, Convert.FromBase64String(parts[0]), 100000, System.Security.Cryptography.HashAlgorithmName.SHA256))
+            {
+                return Convert.ToBase64String(kdf.GetBytes(32)) == parts[1];
+            }
+        }
 
         protected void OpenPage1(object sender, EventArgs e)
         {

@@ -124,7 +124,10 @@ ELSE
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                pdfFrame.Attributes["src"] = "data:text/plain;charset=utf-8," + Uri.EscapeDataString(ex.Message);
+            }
         }
     }
 }

@@ -119,6 +119,8 @@ ELSE
 
             // API-Call
             byte[] pdfBytes = CallExternalPdfApi(dto.Json);
+            if (pdfBytes == null)
+                return new HttpResponseMessage(HttpStatusCode.BadGateway);
 
             // Binäre Antwort:
             var response = new HttpResponseMessage(HttpStatusCode.OK)
