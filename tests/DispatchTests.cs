@@ -85,6 +85,20 @@ namespace OnDoc.Tests
         }
 
         [Fact]
+        public void Send_Versandstrasse_leaves_a_package_unsent_when_its_upload_fails()
+        {
+            string reference = "VS-" + Guid.NewGuid().ToString("N");
+            var paket = Requests.Paket(new object[] { Requests.PaketDok(), Requests.PaketDok(("Bezeichnung", "Zweites Dokument")) },
+                ("ResultSender", "false"), ("Versandstrasse", "true"), ("VersandOption", "B2_POST"), ("Reference", reference));
+            Assert.Equal(HttpStatusCode.OK, Post("API/CreateDoks", paket).StatusCode);
+            long id = PaketOf(reference);
+            // A stored package without its final document, which the archive refuses.
+            svc.Scalar("UPDATE Ondoc_Versandstrasse_Paket SET Paket = json_set(Paket, '$.finaldoc', '') WHERE id = @p", ("@p", id));
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("API/Send_Versandstrasse?paketid=" + id).StatusCode);
+            Assert.Equal(0L, svc.Scalar("SELECT versendet FROM Ondoc_Versandstrasse_Paket WHERE id = @p", ("@p", id)));
+        }
+
+        [Fact]
         public void Send_Versandstrasse_and_ResendVersandpaket_send_stored_packages_and_refuse_unknown_ones()
         {
             string reference = "VS-" + Guid.NewGuid().ToString("N");

@@ -78,12 +78,17 @@ namespace OnDoc.Tests
         }
 
         [Fact]
-        public void GetImageAsBase64_gives_the_logo_in_its_listed_size_and_404_for_unknown_ids()
+        public void GetImageAsBase64_gives_the_logo_in_its_listed_or_asked_size_and_404_for_unknown_ids()
         {
             using var c = svc.Client();
-            var png = Convert.FromBase64String(JsonSerializer.Deserialize<string>(c.GetStringAsync("API/GetImageAsBase64?imageid=4").Result));
-            int w = png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19], h = png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23];
-            Assert.Equal((240, 80), (w, h));
+            (int, int) Size(string query)
+            {
+                var png = Convert.FromBase64String(JsonSerializer.Deserialize<string>(c.GetStringAsync("API/GetImageAsBase64?imageid=4" + query).Result));
+                return (png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19], png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
+            }
+            Assert.Equal((240, 80), Size(""));
+            Assert.Equal((120, 40), Size("&ImageWidth=120"));
+            Assert.Equal((120, 40), Size("&ImageWidth=120&ImageHeight=80"));
             Assert.Equal(HttpStatusCode.NotFound, c.GetAsync("API/GetImageAsBase64?imageid=99").Result.StatusCode);
         }
     }

@@ -48,7 +48,7 @@ namespace API_NetFramework.Controllers
             Database.DB db = new Database.DB(StringCipher.Decrypt(System.Configuration.ConfigurationManager.ConnectionStrings["JournalConnectionstring"].ConnectionString, "CONNECTIONSTRING_CIPHER_KEY"));
 
             string qry = "Insert OnDoc_IL_Log (dokumentid, ilresponse,error, erstellt_am) values ('" + sql_text(dokumentid) + "',";
-            qry += "'" + sql_text(ilr.response.ToString()) + "',";
+            qry += "'" + sql_text(ilr.response) + "',";
             if (ilr.senderror != 0)
             {
                 qry+="1,";
@@ -291,7 +291,7 @@ namespace API_NetFramework.Controllers
                 }
 
                 string helpstring = "";
-                if (aos.Contains(dokumenttyp) || dateityp.ToUpper() == "PDF")
+                if (aos.Contains(dokumenttyp) || dateityp.ToUpper() == ".PDF")
                 {
                     dok = docget.GetDoc(DokumentID);
                     helpstring = dateityp.ToUpper().Replace(".", "");
@@ -623,7 +623,7 @@ namespace API_NetFramework.Controllers
 
             Update_IL_Log(ref ilr, "SB_" + sbnr.ToString() + "_" + intid.ToString());
             APILogging.Log(Request, "Ende ArchivSBDoc DokumentID: DokumentID:" + dokumentid, LogLevelType.Debug);
-            return response;
+            return response ?? Content(HttpStatusCode.OK, ilr);
 
         }
 
@@ -828,6 +828,7 @@ namespace API_NetFramework.Controllers
                     {
                         //Archivierung
                         IHttpActionResult r = ArchivDocFromDatabase(v.DokumentID, "");
+                        if (r is System.Web.Http.Results.NegotiatedContentResult<string> archiviert && archiviert.StatusCode != HttpStatusCode.OK) return r;
                     }
                     onbase_attributes.BPNummer = vp.partnernr.ToString();
                     onbase_attributes.DocumentHandle = "";
@@ -865,7 +866,7 @@ namespace API_NetFramework.Controllers
                                 ilr1.response = "Dokument IntEIntrag=" + v.inteintragnr.ToString() + " nicht archiviert";
                                 ilr1.senderror = 1;
                                 Database.DB db2 = new Database.DB(connectionstring);
-                                db2.Exec_SQL("Update OnDoc_Versandstrasse_paket set fehler=1, fehlerdatum=getdate(), fehlerbeschreibung='"+sql_text(ilr1.response)+"' where id="+paketid);
+                                if (paketid != "") db2.Exec_SQL("Update OnDoc_Versandstrasse_paket set fehler=1, fehlerdatum=getdate(), fehlerbeschreibung='"+sql_text(ilr1.response)+"' where id="+paketid);
                                 return Content(HttpStatusCode.InternalServerError, ilr1.response);
                             }
                             else
@@ -900,7 +901,7 @@ namespace API_NetFramework.Controllers
                                         ILResponse ilr1 = new ILResponse();
                                         ilr1.response = "Dokument ID:'" + v.DokumentID + "' nicht archiviert";
                                         ilr1.senderror = 1;
-                                        dbhandle.Exec_SQL("Update OnDoc_Versandstrasse_paket set fehler=1, fehlerdatum=getdate(), fehlerbeschreibung='" + sql_text(ilr1.response) + "' where id=" + paketid);
+                                        if (paketid != "") dbhandle.Exec_SQL("Update OnDoc_Versandstrasse_paket set fehler=1, fehlerdatum=getdate(), fehlerbeschreibung='" + sql_text(ilr1.response) + "' where id=" + paketid);
                                         return Content(HttpStatusCode.InternalServerError, ilr1.response);
                                     }
                                     else
@@ -921,7 +922,7 @@ namespace API_NetFramework.Controllers
                                     ILResponse ilr1 = new ILResponse();
                                     ilr1.response = "Dokument ID:'" + v.DokumentID + "' nicht archiviert";
                                     ilr1.senderror = 1;
-                                    dbhandle.Exec_SQL("Update OnDoc_Versandstrasse_paket set fehler=1, fehlerdatum=getdate(), fehlerbeschreibung='" + sql_text(ilr1.response) + "' where id=" + paketid);
+                                    if (paketid != "") dbhandle.Exec_SQL("Update OnDoc_Versandstrasse_paket set fehler=1, fehlerdatum=getdate(), fehlerbeschreibung='" + sql_text(ilr1.response) + "' where id=" + paketid);
                                     return Content(HttpStatusCode.InternalServerError, ilr1.response);
                                 }
                                 dbhandle = null;
@@ -1008,7 +1009,7 @@ namespace API_NetFramework.Controllers
                     // update im Protokoll mit Handle
                     Database.DB db = new Database.DB(connectionstring);
                     db.Exec_SQL("Update Versandstrasse_Protokoll set handle = '" + sql_text(ilr.response) + "' where id=" + vp.protokollid.ToString());
-                if (paketid != "")
+                if (paketid != "" && ilr.senderror != 1)
                 {
                     db.Exec_SQL("Update OnDoc_Versandstrasse_paket set versendet=1, versendet_am=getdate() where id=" + paketid);
                 }

@@ -38,7 +38,8 @@ namespace API_NetFramework.Controllers
             //Calculate height with new desired size
             nPercentH = ((float)size.Height / (float)sourceHeight);
 
-            nPercent = Math.Min(nPercentW, nPercentH);
+            // Without a height the width alone sets the scale.
+            nPercent = size.Height > 0 ? Math.Min(nPercentW, nPercentH) : nPercentW;
             //New Width
             int destWidth = (int)(sourceWidth * nPercent);
             //New Height
@@ -103,14 +104,14 @@ namespace API_NetFramework.Controllers
                     ImageHeight = ImageORGHeight;
                     Bitmap img = new Bitmap(image);
                     resizedimage = ResizeImage(img, new Size(ImageWidth, ImageHeight));
-                    img = null;
+                    img.Dispose();
                     break;
 
                 default:
 
                     Bitmap bitmap = new Bitmap(image);
                     resizedimage = ResizeImage(bitmap, new Size(ImageWidth, ImageHeight));
-                    bitmap = null;
+                    bitmap.Dispose();
 
                     break;
             }
@@ -118,6 +119,7 @@ namespace API_NetFramework.Controllers
             {
                 string filename = ImageBasePath + Guid.NewGuid().ToString() + ".jpg";
                 resizedimage.Save(filename);
+                resizedimage.Dispose();
                 resizedimage = Image.FromFile(filename);
 
                 resizedimage.Save(ms, resizedimage.RawFormat);

@@ -597,7 +597,7 @@ namespace API_NetFramework.Controllers
                 {
                     Content = new StreamContent(File.OpenRead(filePath))
                 };
-                var ct = "image/jpeg";
+                var ct = contentType ?? "image/jpeg";
 
                 response.Content.Headers.ContentType = new MediaTypeHeaderValue(ct);
                 return response;
