@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -33,6 +34,18 @@ namespace OnDoc.Tests
 
         private static ZipArchive Docx(string base64) => new ZipArchive(new MemoryStream(Convert.FromBase64String(base64)));
 
+        // The DataMatrix in an image of the document, read by dmtxread (Debian's dmtx-utils).
+        private static string DataMatrix(ZipArchiveEntry image)
+        {
+            string png = Path.GetTempFileName();
+            using (var s = File.Create(png)) image.Open().CopyTo(s);
+            using var p = Process.Start(new ProcessStartInfo("dmtxread", "-m 5000 " + png) { RedirectStandardOutput = true });
+            string text = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            File.Delete(png);
+            return text;
+        }
+
         private static string DocxText(string base64)
         {
             using var z = Docx(base64);
@@ -57,10 +70,11 @@ namespace OnDoc.Tests
         [Fact]
         public void CreateDok_places_logo_facsimile_signature_and_barcode()
         {
-            var file = Post("API/CreateDok", Requests.Dok(("ResultFileType", "WORD"), ("VorlagenTypID", "2"), ("PrintLogo", "true"),
-                ("FaksimileUnterschrift", "true"), ("TGNrUnterschriftLinks", "u1001"))).GetProperty("file").GetString();
-            using var z = Docx(file);
+            var answer = Post("API/CreateDok", Requests.Dok(("ResultFileType", "WORD"), ("VorlagenTypID", "2"), ("PrintLogo", "true"),
+                ("FaksimileUnterschrift", "true"), ("TGNrUnterschriftLinks", "u1001")));
+            using var z = Docx(answer.GetProperty("file").GetString());
             Assert.Equal(3, z.Entries.Count(e => e.FullName.Contains("media/")));
+            Assert.Equal("EDOKA;" + answer.GetProperty("documentid").GetString(), DataMatrix(z.Entries.Single(e => e.FullName.EndsWith(".png"))).Trim());
             var plain = Post("API/CreateDok", Requests.Dok(("ResultFileType", "WORD"))).GetProperty("file").GetString();
             using var z2 = Docx(plain);
             Assert.Empty(z2.Entries.Where(e => e.FullName.Contains("media/")));

@@ -63,6 +63,12 @@ namespace OnDoc.Tests
             Assert.Equal("beat.keller@mail.example", Header(approval.Single(), "X-Envelope-To"));
             Assert.StartsWith("Dokument zur Bewilligung: OFFEDK008", Header(approval[0], "Subject"));
 
+            string reference = "ref-" + Guid.NewGuid().ToString("N");
+            var right = NewMails(() => Post("API/CreateDok", Requests.Dok(("ResultSender", "false"), ("Reference", reference), ("FaksimileUnterschrift", "true"),
+                ("TGNrUnterschriftLinks", "u1001"), ("TGNrUnterschriftRechts", "u1002"), ("UnterschriftRechtsGeprueft", "false"))));
+            var id = svc.Scalar("SELECT bewilligungid FROM dokument_Bewilligung WHERE bewilligungstyp = 2 AND dokumentid = (SELECT dokumentid FROM OnDoc_API_Dokumentreferenz WHERE referenz = @r)", ("@r", reference));
+            Assert.Contains($"(Bewilligung {id})", right.Single());
+
             var paket = Requests.Paket(new object[] { Requests.PaketDok(("TGNrUnterschriftLinks", "u1002"), ("UnterschriftLinksGeprueft", "false")) },
                 ("ResultSender", "false"), ("Versandstrasse", "true"), ("OnDocSignCheck", "true"), ("VersandOption", "A_POST"));
             Assert.Empty(NewMails(() => Post("API/CreateDoks", paket)));

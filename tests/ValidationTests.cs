@@ -36,6 +36,15 @@ namespace OnDoc.Tests
         }
 
         [Fact]
+        public void CreateDoks_takes_a_dispatch_line_document_without_signers()
+        {
+            using var c = svc.Client();
+            var paket = Requests.Paket(new object[] { Requests.PaketDok(("UnterschriftLinksGeprueft", "false"), ("UnterschriftRechtsGeprueft", "false")) },
+                ("ResultSender", "false"), ("Versandstrasse", "true"), ("VersandOption", "A_POST"));
+            Assert.Equal(HttpStatusCode.OK, c.PostAsync("API/CreateDoks", Requests.Json(paket)).Result.StatusCode);
+        }
+
+        [Fact]
         public void CreateDoks_refuses_an_attachment_as_first_document()
         {
             var att = Requests.PaketDok(("VorlagenTypID", "0"), ("PDFDoc", "JVBERi0="), ("DokumentID", "ATT1"));

@@ -313,8 +313,7 @@ namespace API_NetFramework.Controllers
                         dr["notiz"] = "API-Dokument zur Unterzeichnung";
                         db.daten.Tables[0].Rows.Add(dr);
                         db.Update_Data();
-                        // This passes the first cell of the current dsdaten table as the approval
-                        // id.
+                        db.Get_Tabledata("Select top 1 bewilligungid from dokument_Bewilligung where dokumentid='" + sqlvalue(dokumentid) + "' order by id desc", false, true, null);
                         send_mail(20, manr.ToString(), "", "", dokumentid, "", "OnDoc", db.dsdaten.Tables[0].Rows[0][0].ToString());
                     }
                     APIDocLog.Info("Dokument generiert und zur Unterschriftenprüfung in OnDoc", "CreateDok", guid, "");
@@ -823,8 +822,8 @@ namespace API_NetFramework.Controllers
 
                     if (item1.PDFDoc != null && item1.PDFDoc.Length > 0)
                     {
-                        // A PDF attachment must follow a generated document. The break below stops
-                        // the loop at the first attachment, so later documents are not checked.
+                        // A PDF attachment must follow a generated document. The continue below
+                        // goes on with the next document.
                         if (count == 1)
                         {
                             return "Ein Anhang (PDF-Dokument) kann nicht als erstes Dokument bereit gestellt werden.";
@@ -841,7 +840,7 @@ namespace API_NetFramework.Controllers
                                 return "Vorlagentyp muss bei PDF-Dokumenten '0' sein";
                             }
                         }
-                        break;
+                        continue;
                     }
                     else
                     {
@@ -954,11 +953,11 @@ namespace API_NetFramework.Controllers
                         {
                             // The dispatch line only accepts unchecked signatures when
                             // OnDocSignCheck is "true".
-                            if (item1.TGNrUnterschriftLinks != "" && item1.UnterschriftLinksGeprueft != "true" && paket.OnDocSignCheck != "true")
+                            if (item1.TGNrUnterschriftLinks != "-1" && item1.UnterschriftLinksGeprueft != "true" && paket.OnDocSignCheck != "true")
                             {
                                 return "Versandstrasse mit ungeprüfter, linker Unterschrift ist nicht möglich";
                             }
-                            if (item1.TGNrUnterschriftRechts != "" && item1.UnterschriftRechtsGeprueft != "true" && paket.OnDocSignCheck != "true")
+                            if (item1.TGNrUnterschriftRechts != "-1" && item1.UnterschriftRechtsGeprueft != "true" && paket.OnDocSignCheck != "true")
                             {
                                 return "Versandstrasse mit ungeprüfter, rechter Unterschrift ist nicht möglich";
                             }

@@ -161,10 +161,11 @@ namespace API_NetFramework.Controllers
 
 
                 // Barcode type "1" takes its content, format, text, edge length, font and size
-                // from the stored procedure. gendokid is still empty here, because the document id
-                // is only created further down.
+                // from the stored procedure. The document id is drawn here, so that the barcode
+                // refers to it, and the document is registered under it further down.
                 if (dokdata.barcode_type == "1")
                 {
+                    gendokid = myDB.get_dbkey("Dokument");
                     Database.DB my_DB = new DB(connectionstring);
                     my_DB.clear_parameter();
                     my_DB.add_parameter("@dokumentid", gendokid);
@@ -414,7 +415,7 @@ namespace API_NetFramework.Controllers
 
             // This registers the document and yields the id that the reference, the generation,
             // the storage and the logging all depend on.
-            gendokid = myDB.Create_EDOKA_Doc(dokdata, false, "");
+            gendokid = myDB.Create_EDOKA_Doc(dokdata, false, gendokid);
 
             try
             {

@@ -46,9 +46,8 @@ namespace API_NetFramework.Controllers
             // The stored procedure returns the new package id in the first cell of its first row;
             // an empty result throws here before any package data is written.
             int paketid = Convert.ToInt32(db.dsdaten.Tables[0].Rows[0][0]);
-            // new Guid() is the all-zero value, not a fresh one, so every package gets the same
-            // PaketNr here.
-            vp.PaketNr = new Guid().ToString();
+            // Each package gets a fresh PaketNr here.
+            vp.PaketNr = Guid.NewGuid().ToString();
             // The package row is reloaded for update so that the serialized package, flags and
             // remark can be written into it.
             db.Get_Tabledata_for_Update("Select top 1 * from Ondoc_Versandstrasse_Paket where id=" + paketid.ToString(),false,true);
@@ -161,19 +160,18 @@ namespace API_NetFramework.Controllers
                     db.daten.Tables[0].Rows.Add(dr1);
                     db.Update_Data();
                     // Each signer still marked 0 gets mail template 21; the employee number is
-                    // looked up from the TG number, and a TG number with no employee throws on
-                    // Rows[0].
+                    // looked up from the TG number, and a TG number with no employee gets no mail.
                     if (Convert.ToInt32(dr1[4]) == 0)
                     {
                         // Single quotes are doubled so that the TG number cannot end the SQL
                         // string literal.
                         db.Get_Tabledata("Select mitarbeiternr from mitarbeiter where tgnummer='" + doccreate.Dokumente[0].TGNrUnterschriftLinks.ToString().Replace("'", "''") + "'",false,true,null);
-                        send_mail(21, db.dsdaten.Tables[0].Rows[0][0].ToString(), "", "", paketid.ToString(), "", "", "");
+                        if (db.dsdaten.Tables[0].Rows.Count > 0) send_mail(21, db.dsdaten.Tables[0].Rows[0][0].ToString(), "", "", paketid.ToString(), "", "", "");
                     }
                     if (Convert.ToInt32(dr1[7]) == 0)
                     {
                         db.Get_Tabledata("Select mitarbeiternr from mitarbeiter where tgnummer='" + doccreate.Dokumente[0].TGNrUnterschriftRechts.ToString().Replace("'", "''") + "'", false, true, null);
-                        send_mail(21, db.dsdaten.Tables[0].Rows[0][0].ToString(), "", "", paketid.ToString(), "", "", "");
+                        if (db.dsdaten.Tables[0].Rows.Count > 0) send_mail(21, db.dsdaten.Tables[0].Rows[0][0].ToString(), "", "", paketid.ToString(), "", "", "");
                     }
                 }
                 db = null;
@@ -343,7 +341,7 @@ namespace API_NetFramework.Controllers
 
                                 if (di.itemname == testitem)
                                 {
-                                    returnString = returnString.Replace(testitem, di.itemvalue);
+                                    returnString = returnString.Replace("$." + testitem, di.itemvalue);
                                 }
                             }
                         }
@@ -571,6 +569,7 @@ namespace API_NetFramework.Controllers
                 // Save without a format writes PNG for a Bitmap; reloading lets RawFormat describe
                 // the re-saved file.
                 newImg.Save(file);
+                newImg.Dispose();
                 //1.03 fix für GIF
                 newImg = Image.FromFile(file);
 
@@ -680,6 +679,8 @@ namespace API_NetFramework.Controllers
                     }
 
                 }
+                mailMessage.Dispose();
+                smtpClient.Dispose();
                            
                 inhalt = null;
             }
@@ -754,10 +755,12 @@ namespace API_NetFramework.Controllers
                     }
 
                 }
+                mailMessage.Dispose();
+                smtpClient.Dispose();
             }
             catch (Exception ex)
             {
-                Models.APILogging.Log(Request, "Mail Versand NOK - Exception Inner: " + ex.InnerException?.ToString(), Models.LogLevelType.Debug);
+                Models.APILogging.Log(Request, "Mail Versand NOK: " + ex.Message + " - Exception Inner: " + ex.InnerException?.ToString(), Models.LogLevelType.Debug);
             }
             finally
             {

@@ -773,9 +773,7 @@ namespace API_NetFramework.Controllers
                         mailInhalt m = new mailInhalt();
                         m.typ = 1;
                         m.subject = "ONDOC-ERR-PaketVersandstrasse";
-                        // The sender mail in this error path reuses the success wording; the error
-                        // itself is only in the subject and in the response body.
-                        m.message = "Paket erstellt und ausgeliefert";
+                        m.message = ex.Message;
                         m.guid = guid;
                         m.dokumentid = "";
                         m.empfaenger = paket.ConfirmationMailAddress;
