@@ -18,13 +18,14 @@ namespace WebApp
                 throw new FileNotFoundException("TableConfig.json nicht gefunden", path);
 
             string json = File.ReadAllText(path);
-            _cache = JsonConvert.DeserializeObject<TableConfigRoot>(json);
+            TableConfigRoot config = JsonConvert.DeserializeObject<TableConfigRoot>(json);
 
             // Fallback falls Tables leer ist
-            if (_cache.Tables == null)
-                _cache.Tables = new System.Collections.Generic.List<TableConfig>();
+            if (config.Tables == null)
+                config.Tables = new System.Collections.Generic.List<TableConfig>();
 
-            return _cache;
+            _cache = config;
+            return config;
         }
 
         // Optional: Cache neu laden nach Änderungen
