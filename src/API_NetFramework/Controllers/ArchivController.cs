@@ -275,8 +275,9 @@ namespace API_NetFramework.Controllers
                             dbvalue.add_parameter("@value", r["bezeichnung"].ToString()+";"+r["value"].ToString());
                             dbvalue.Get_Tabledata("dbo.SP_Dokument_Information_Wert");
                         } 
-                        catch
+                        catch (Exception ex)
                         {
+                            APILogging.Log(Request, ex.Message, LogLevelType.Error);
                         }
 
                     }
