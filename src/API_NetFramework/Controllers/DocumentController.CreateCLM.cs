@@ -285,12 +285,12 @@ namespace API_NetFramework.Controllers
                     {
                         if (itemdata.type.ToString() != "17" && itemdata.type !="19")
                         {
-                            var astr = "";
-                            if (CheckUseField(d["ess_feldname2"].ToString(), ref items, ref astr))
+                            var conditionvalue = "";
+                            if (CheckUseField(d["ess_feldname2"].ToString(), ref items, ref conditionvalue))
                             {
-                                if (astr != "")
+                                if (conditionvalue != "")
                                 {
-                                    itemdata.itemvalue = astr;
+                                    itemdata.itemvalue = conditionvalue;
                                 }
 
                             }

@@ -99,13 +99,12 @@ namespace API_NetFramework.Controllers
 
                 }
 
-                var rmsg = Request;
                 string OwnHost = System.Configuration.ConfigurationManager.AppSettings["OwnHost"].ToString();
                 string imagepath = System.Configuration.ConfigurationManager.AppSettings["VSImagePath"].ToString();
                 // The bearer parameter is passed on to generation and to the dispatch line. If the
                 // Authorization header is missing this throws, and the outer catch turns that into
                 // a 400.
-                string key = rmsg.Headers.Authorization.Parameter.ToString();
+                string key = Request.Headers.Authorization.Parameter.ToString();
                 // The body is read once and deserialized twice: first into JsonTable, then into
                 // DocCreate.
                 string result = Request.Content.ReadAsStringAsync().Result;
@@ -703,9 +702,8 @@ namespace API_NetFramework.Controllers
 
         private void get_tabledata(string ifeldname, ref List<CLMDocItem> docitemlist, out string value, out string tablename)
         {
-            string line = ifeldname;
             //part1  '@T:kompetenzenliste:person[0].vorname,name,betrifftname,notiz
-            string part1 = line.Replace("@T:", "");
+            string part1 = ifeldname.Replace("@T:", "");
             //Tablename 
             string Tablename = part1.Split(':')[0];
             part1 = part1.Replace(Tablename + ":", "");
@@ -736,21 +734,20 @@ namespace API_NetFramework.Controllers
             int ctinnen = 0;
             foreach (CLMDocItem cm in query_docitemlist_table)
             {
-                string item1 = cm.itemname;
+                string itemname = cm.itemname;
 
-                item1 = item1.Replace(Tablename+"[", "");
-                char items1 = ']';
-                int idx = item1.IndexOf(items1);
+                itemname = itemname.Replace(Tablename+"[", "");
+                int idx = itemname.IndexOf(']');
 
 
-                string item2 = item1.Substring(0, idx);
+                string rowindex = itemname.Substring(0, idx);
 
                 // Every item name containing "table[" must have a numeric index before "]",
                 // otherwise Convert throws.
-                int item3 = Convert.ToInt32(item2);
-                if (item3 > ctinnen)
+                int row = Convert.ToInt32(rowindex);
+                if (row > ctinnen)
                 {
-                    ctinnen = item3;
+                    ctinnen = row;
                 }
 
             }
@@ -776,9 +773,8 @@ namespace API_NetFramework.Controllers
             }
             sr.AcceptChanges();
 
-            string as1 = JsonConvert.SerializeObject(sr);
             tablename = Tablename;
-            value = as1;
+            value = JsonConvert.SerializeObject(sr);
         }
 
 

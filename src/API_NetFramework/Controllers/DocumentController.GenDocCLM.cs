@@ -290,20 +290,20 @@ namespace API_NetFramework.Controllers
                 dbo.Save_To_DB(DokumentID, "", dok.dokument, 0);
                 dbo.Exec_SQL("Update ondoc_clm_dokumente set aktiv=0 where clmdokumentid = '" + Convert.ToString(dataj.Id).Replace("'", "''") + "'");
                 dbo.Get_Tabledata_for_Update("Select top 1 * from ondoc_clm_dokumente where id=-1", false, true);
-                DataRow dratz = dbo.daten.Tables[0].NewRow();
-                dratz[1] = DokumentID;
-                dratz[2] = dataj.Id;
-                dratz[3] = System.DateTime.Now.ToString();
-                dratz[4] = true;
-                dratz[5] = archivstatus;
-                dratz[6] = 0;
-                dratz[7] = json;
-                dratz[8] = guid;
+                DataRow clmrow = dbo.daten.Tables[0].NewRow();
+                clmrow[1] = DokumentID;
+                clmrow[2] = dataj.Id;
+                clmrow[3] = System.DateTime.Now.ToString();
+                clmrow[4] = true;
+                clmrow[5] = archivstatus;
+                clmrow[6] = 0;
+                clmrow[7] = json;
+                clmrow[8] = guid;
 
 
-                dbo.daten.Tables[0].Rows.Add(dratz);
+                dbo.daten.Tables[0].Rows.Add(clmrow);
                 dbo.Update_Data();
-                dratz = null;
+                clmrow = null;
 
             }
             else

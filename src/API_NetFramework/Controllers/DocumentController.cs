@@ -267,13 +267,12 @@ namespace API_NetFramework.Controllers
                     }
                 }
 
-                HttpRequestMessage rmsg = Request;
                 string OwnHost = ConfigurationManager.AppSettings["OwnHost"].ToString();
                 string imagepath = ConfigurationManager.AppSettings["VSImagePath"].ToString();
 
                 // Throws when no Authorization header is present; the outer catch then reports it
                 // as invalid JSON.
-                string key = rmsg.Headers.Authorization.Parameter.ToString();
+                string key = Request.Headers.Authorization.Parameter.ToString();
 
                 var result = Request.Content.ReadAsStringAsync().Result;
                 //Input Json
@@ -413,11 +412,10 @@ namespace API_NetFramework.Controllers
                     }
                 }
 
-                HttpRequestMessage rmsg = Request;
                 string OwnHost = ConfigurationManager.AppSettings["OwnHost"].ToString();
                 string imagepath = ConfigurationManager.AppSettings["VSImagePath"].ToString();
 
-                string key = rmsg.Headers.Authorization.Parameter.ToString();
+                string key = Request.Headers.Authorization.Parameter.ToString();
                 
                 var result = Request.Content.ReadAsStringAsync().Result;
 

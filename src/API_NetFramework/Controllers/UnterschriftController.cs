@@ -59,8 +59,8 @@ namespace API_NetFramework.Controllers
         public Image AutoSizeImage(Image oBitmap, int maxWidth, int maxHeight, bool bStretch = false)
         {
             //keep image aspect ratio
-            float newWidth = (float)maxWidth;
-            float newHeight = (float)maxHeight;
+            float newWidth = maxWidth;
+            float newHeight = maxHeight;
             // set image size to the required width/height
             float MaxAspect;
 
