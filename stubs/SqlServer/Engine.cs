@@ -64,7 +64,6 @@ public class Engine
 
     public static string Translate(string sql)
     {
-        sql = Regex.Replace(sql, @"\bdbo\.BinaryToBase64\s*\(", "BinaryToBase64(", I);
         sql = Regex.Replace(sql, @"\bdbo\.", "", I);
         sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "datetime('now','localtime')", I);
         sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", I);
@@ -187,7 +186,8 @@ public class Engine
         return rows.Count;
     }
 
-    // TABNAME and COLINFO: the base table, base column and key of each column, as SqlCommandBuilder needs.
+    // TABNAME and COLINFO: the base table, base column and key of each column, as SqlCommandBuilder needs
+    // (status 0x04 expression, 0x08 key, 0x20 different name, which the base name follows).
     private static void BrowseInfo(System.Data.DataTable schema, SqliteDataReader r, TdsWriter w)
     {
         var tables = schema.Rows.Cast<System.Data.DataRow>().Select(x => x["BaseTableName"] as string).Where(t => !string.IsNullOrEmpty(t)).Distinct().ToList();
@@ -200,10 +200,10 @@ public class Engine
             var row = schema.Rows[c];
             string table = row["BaseTableName"] as string, column = row["BaseColumnName"] as string;
             info.B(c + 1);
-            if (string.IsNullOrEmpty(table)) { info.B(0); info.B(0x20); continue; }
+            if (string.IsNullOrEmpty(table)) { info.B(0); info.B(0x04); continue; }
             info.B(tables.IndexOf(table) + 1);
             bool renamed = !string.Equals(column, r.GetName(c), StringComparison.Ordinal);
-            info.B((row["IsKey"] is true ? 0x08 : 0) | (renamed ? 0x04 : 0));
+            info.B((row["IsKey"] is true ? 0x08 : 0) | (renamed ? 0x20 : 0));
             if (renamed) info.BVarChar(column);
         }
         w.B(0xA5); w.U16(info.Length); w.Bytes(info.ToArray());
