@@ -19,6 +19,7 @@ public class Engine
     private readonly SqliteConnection db;
     private readonly string procedureDir;
     private static readonly RegexOptions I = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+    private static readonly Regex Top = new(@"\bTOP\s*\(?\s*(\d+)\s*\)?\s", I);
 
     public Engine(string dbFile, string sqlDir)
     {
@@ -31,9 +32,15 @@ public class Engine
         // Text compares case-insensitively, as with SQL Server's default collation.
         string schema = Regex.Replace(File.ReadAllText(Path.Combine(sqlDir, "schema.sql")), @"\(\s*max\s*\)", "(2147483647)", I);
         schema = Regex.Replace(schema, @"\b(n?varchar\s*\(\s*\d+\s*\))", "$1 COLLATE NOCASE", I);
-        foreach (var sql in new[] { schema, File.ReadAllText(Path.Combine(sqlDir, "seed.sql")) })
-            foreach (var st in Split(sql))
-                new SqliteCommand(st, db).ExecuteNonQuery();
+        schema = Regex.Replace(schema, @"\bint\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", I);
+        foreach (var st in Split(schema))
+        {
+            // CREATE TRIGGER t ON table AFTER INSERT AS statement, whose rows come from inserted
+            string ddl = Regex.Replace(st, @"^CREATE\s+TRIGGER\s+(\w+)\s+ON\s+(\w+)\s+AFTER\s+INSERT\s+AS\s+(.*)$", "CREATE TRIGGER $1 AFTER INSERT ON $2 BEGIN $3; END", I);
+            new SqliteCommand(Regex.Replace(ddl, @"\bSELECT\s+(\w+)\s+FROM\s+inserted\b", "SELECT new.$1", I), db).ExecuteNonQuery();
+        }
+        foreach (var st in Split(File.ReadAllText(Path.Combine(sqlDir, "seed.sql"))))
+            new SqliteCommand(Translate(st), db).ExecuteNonQuery();
     }
 
     private static string StripComments(string sql) => Regex.Replace(sql, @"--[^\n]*", "");
@@ -49,9 +56,7 @@ public class Engine
             if (ch == '\'') quoted = !quoted;
             if (ch == ';' && !quoted)
             {
-                // a trigger's body ends with END and holds statements of its own
-                if (Regex.IsMatch(cur.ToString(), @"^\s*END\s*$", I) && list.Count > 0) list[^1] += ";" + cur;
-                else list.Add(cur.ToString());
+                list.Add(cur.ToString());
                 cur.Clear();
             }
             else cur.Append(ch);
@@ -67,12 +72,22 @@ public class Engine
         sql = Regex.Replace(sql, @"\bdbo\.", "", I);
         sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "datetime('now','localtime')", I);
         sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", I);
+        sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", I);
+        sql = Regex.Replace(sql, @"@@ROWCOUNT\b", "changes()", I);
+        sql = Regex.Replace(sql, @"\bCONVERT\s*\(\s*n?varchar\s*\(\s*10\s*\)\s*,\s*(.+?)\s*,\s*104\s*\)", "strftime('%d.%m.%Y', $1)", I);
+        sql = Regex.Replace(sql, @"\(\s*SELECT\s+BulkColumn\s+FROM\s+OPENROWSET\s*\(\s*BULK\s+('[^']*')\s*,\s*SINGLE_BLOB\s*\)\s*(?:AS\s+)?\w+\s*\)", "ReadFile($1)", I);
         sql = Regex.Replace(sql, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", I);
         sql = Regex.Replace(sql, @"\b(\d+)(and|or)\b", "$1 $2", I);
         sql = Regex.Replace(sql, @"\+\s*'", "|| '");
         sql = Regex.Replace(sql, @"'\s*\+", "' ||");
-        var top = Regex.Match(sql, @"\bTOP\s*\(?\s*(\d+)\s*\)?\s", I);
-        if (top.Success) sql = sql.Remove(top.Index, top.Length) + " LIMIT " + top.Groups[1].Value;
+        // TOP n becomes LIMIT n at the end of its SELECT: before the ')' that closes a subquery, else last.
+        for (var top = Top.Match(sql); top.Success; top = Top.Match(sql))
+        {
+            int end = top.Index + top.Length, depth = 0;
+            for (; end < sql.Length && !(sql[end] == ')' && depth == 0); end++)
+                depth += sql[end] == '(' ? 1 : sql[end] == ')' ? -1 : 0;
+            sql = sql.Insert(end, " LIMIT " + top.Groups[1].Value).Remove(top.Index, top.Length);
+        }
         return sql;
     }
 

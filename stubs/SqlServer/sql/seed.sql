@@ -39,8 +39,8 @@ INSERT INTO ondoc_mailtemplate VALUES (20, 'Dokument zur Bewilligung: &dokid&', 
 INSERT INTO ondoc_mailtemplate VALUES (21, 'Versandpaket zur Prüfung: &dokid&', 'Guten Tag<br>Das Versandpaket &dokid& wartet auf Ihre Unterschriftenprüfung.', 0);
 
 INSERT INTO _OnDoc_API_TestScripts VALUES ('demo', '{"Dokumenttyp":"10","Id":"CLM-DEMO-1","Bp":{"Partnernummer":"4711"},"Produkt":"Hypothek","Kunde":{"Name":"Muster AG"},"Zins":"1.25","Waehrung":"CHF","Vertragsnummer":"12345","Kompetenzen":[{"Name":"Andrea Muster","Funktion":"Beraterin"},{"Name":"Beat Keller","Funktion":"Kredit"}]}');
-UPDATE office_vorlage SET vorlage = ReadFile('templates/brief.docx') WHERE office_vorlagenr IN (101, 102);
-UPDATE office_vorlage SET vorlage = ReadFile('templates/clm.docx') WHERE office_vorlagenr = 110;
+UPDATE office_vorlage SET vorlage = (SELECT BulkColumn FROM OPENROWSET(BULK 'templates/brief.docx', SINGLE_BLOB) AS f) WHERE office_vorlagenr IN (101, 102);
+UPDATE office_vorlage SET vorlage = (SELECT BulkColumn FROM OPENROWSET(BULK 'templates/clm.docx', SINGLE_BLOB) AS f) WHERE office_vorlagenr = 110;
 INSERT INTO dokumenttyp_BP_Person_Erstellung (dokumenttypnr, bp, person) VALUES (10, 1, 0);
 INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Kunde.Name', '', 'Kunde', '1', 'Kunde', 'Kunde', 1);
 INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, feldname, ess_field_class_id, beginntextmarke, endetextmarke, aktiv) VALUES (10, '$.Produkt', '$.Produkt;=;Hypothek;FIX|''Hypothekarvertrag''', 'Produkt', '1', 'Produkt', 'Produkt', 1);
@@ -52,10 +52,10 @@ INSERT INTO ondoc_clm_vorlagenfeld (dokumenttypnr, ess_feldname, ess_feldname2, 
 INSERT INTO ondoc_clm_wert (fieldtype, inputvalue, outputvalue) VALUES ('7', 'CHF', 'Schweizer Franken');
 INSERT INTO dokumenttyp_feld (dokumenttypnr, feldname, quelle, aktiv) SELECT t.dokumenttypnr, f.feldname, f.quelle, f.aktiv FROM dokumenttyp t, dokumenttyp_feld f WHERE t.dokumenttypnr IN (2, 3, 4) AND f.dokumenttypnr = 1;
 INSERT INTO dokument (dokumentid, dokumenttypnr, office_vorlagenr, nrpar00, bezeichnung, dokumentdatum, ersteller, verantwortlich, team, dokumentname, status, aktiv, erstellt_am) VALUES ('OFFEDK00800000000998', 3, 101, 4711, 'Kreditantrag Muster AG', '02.12.2026', 1001, 1001, 10, 'OFFEDK00800000000998.xlsx', 0, 1, '2026-12-02 10:00:00');
-INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('OFFEDK00800000000998', ReadFile('templates/kreditantrag.xlsx'), '2026-12-02 10:00:00');
+INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('OFFEDK00800000000998', (SELECT BulkColumn FROM OPENROWSET(BULK 'templates/kreditantrag.xlsx', SINGLE_BLOB) AS f), '2026-12-02 10:00:00');
 INSERT INTO dokument (dokumentid, dokumenttypnr, office_vorlagenr, nrpar00, bezeichnung, dokumentdatum, ersteller, verantwortlich, team, dokumentname, status, aktiv, erstellt_am) VALUES ('EDK-OFFICE-1', 4, 101, 4712, 'Office-Brief', '03.12.2026', 1001, 1001, 10, 'EDK-OFFICE-1.docx', 0, 1, '2026-12-03 10:00:00');
-INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('EDK-OFFICE-1', ReadFile('templates/brief.docx'), '2026-12-03 10:00:00');
+INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('EDK-OFFICE-1', (SELECT BulkColumn FROM OPENROWSET(BULK 'templates/brief.docx', SINGLE_BLOB) AS f), '2026-12-03 10:00:00');
 INSERT INTO dokument (dokumentid, dokumenttypnr, office_vorlagenr, nrpar00, bezeichnung, dokumentdatum, ersteller, verantwortlich, team, dokumentname, status, aktiv, erstellt_am) VALUES ('EDK-OFFICE-2', 4, 101, 4712, 'Office-Brief ohne Inhalt', '03.12.2026', 1001, 1001, 10, 'EDK-OFFICE-2.docx', 0, 1, '2026-12-03 10:00:00');
-INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('OFFEDK00800000000999', ReadFile('templates/brief.docx'), '2026-12-01 10:00:00');
+INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('OFFEDK00800000000999', (SELECT BulkColumn FROM OPENROWSET(BULK 'templates/brief.docx', SINGLE_BLOB) AS f), '2026-12-01 10:00:00');
 INSERT INTO dokument (dokumentid, dokumenttypnr, office_vorlagenr, nrpar00, bezeichnung, dokumentdatum, ersteller, verantwortlich, team, dokumentname, status, aktiv, erstellt_am) VALUES ('EDK-BRIEF-1', 1, 101, 4711, 'Brief aus EDOKA', '04.12.2026', 1001, 1001, 10, 'EDK-BRIEF-1.docx', 0, 1, '2026-12-04 10:00:00');
-INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('EDK-BRIEF-1', ReadFile('templates/brief.docx'), '2026-12-04 10:00:00');
+INSERT INTO Doks (DokumentID, dokument, erstellt_am) VALUES ('EDK-BRIEF-1', (SELECT BulkColumn FROM OPENROWSET(BULK 'templates/brief.docx', SINGLE_BLOB) AS f), '2026-12-04 10:00:00');

@@ -4,13 +4,13 @@
 SELECT CASE
          WHEN d.dokumentid IS NULL THEN 'Dokument nicht vorhanden'
          WHEN k.DokumentID IS NULL THEN 'Image nicht vorhanden'
-         WHEN t.erstellunginoffice = 1 AND ifnull(@ondocdoc, '') = '1' THEN 'Archivierung via EDKB02_DMS ausgelöst'
+         WHEN t.erstellunginoffice = 1 AND isnull(@ondocdoc, '') = '1' THEN 'Archivierung via EDKB02_DMS ausgelöst'
          WHEN t.erstellunginoffice = 1 THEN 'Dokument zur Archivierung vorgemerkt: '
          ELSE 'Archivierung aus der Datenbank' END AS meldung,
        CASE
          WHEN d.dokumentid IS NULL THEN 2
          WHEN k.DokumentID IS NULL THEN 1
-         WHEN t.erstellunginoffice = 1 AND ifnull(@ondocdoc, '') = '1' THEN 4
+         WHEN t.erstellunginoffice = 1 AND isnull(@ondocdoc, '') = '1' THEN 4
          WHEN t.erstellunginoffice = 1 THEN 3
          ELSE 0 END AS status
 FROM (SELECT @dokumentid AS id) p LEFT JOIN dokument d ON d.dokumentid = p.id LEFT JOIN Doks k ON k.DokumentID = p.id

@@ -1,4 +1,4 @@
 -- A protocol row for a dispatched package; answers its id.
 INSERT INTO Versandstrasse_Protokoll (tgnummer, partnernr, gasadresse, versandoption, dokumente, paketid, erstellt_am)
 VALUES (@tgnummer, @partnernr, @gasadresse, @versandoption, @dokumente, @paketid, getdate());
-SELECT last_insert_rowid() AS protokollid
+SELECT SCOPE_IDENTITY() AS protokollid

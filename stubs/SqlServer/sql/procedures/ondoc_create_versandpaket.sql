@@ -1,3 +1,3 @@
 -- A new dispatch package row; answers its id.
 INSERT INTO Ondoc_Versandstrasse_Paket (ersteller, aktiv, Signed, versendet, fehler, erstellt_am) VALUES (@ersteller, 1, 1, 0, 0, getdate());
-SELECT last_insert_rowid() AS paketid
+SELECT SCOPE_IDENTITY() AS paketid

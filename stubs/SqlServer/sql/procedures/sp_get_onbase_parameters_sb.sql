@@ -1,5 +1,5 @@
 -- Archive parameters of one serial-letter entry, then its attributes.
-SELECT p.bpnummer AS BpNummer, p.personnummer AS PersonNummer, strftime('%d.%m.%Y', 'now', 'localtime') AS DokumentDatum, 'Serienbrief' AS dokumenttyp, 'pdf' AS dateityp
+SELECT p.bpnummer AS BpNummer, p.personnummer AS PersonNummer, CONVERT(varchar(10), getdate(), 104) AS DokumentDatum, 'Serienbrief' AS dokumenttyp, 'pdf' AS dateityp
 FROM partner p WHERE p.nrpar00 = @partnernr;
 SELECT 'Serienbrief Nr' AS fieldname, @serienbriefnr AS fieldvalue
 UNION ALL SELECT 'Eintrag Nr', @intEintragnr
