@@ -16,12 +16,6 @@ namespace OnDoc.Tests
         private readonly ServiceFixture svc;
         public ArchiveTests(ServiceFixture svc) { this.svc = svc; }
 
-        private HttpResponseMessage Post(string url, object body = null)
-        {
-            using var c = svc.Client();
-            return c.PostAsync(url, body == null ? new StringContent("") : Requests.Json(body)).Result;
-        }
-
         private HttpResponseMessage Get(string url)
         {
             using var c = svc.Client();
@@ -35,7 +29,7 @@ namespace OnDoc.Tests
         private string NewDocument(string type)
         {
             string reference = "ref-" + Guid.NewGuid().ToString("N");
-            Assert.Equal(HttpStatusCode.OK, Post("API/CreateDok", Requests.Dok(("ResultSender", "false"), ("ResultFileType", "WORD"), ("VorlagenTypID", type), ("Reference", reference))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, svc.Post("API/CreateDok", Requests.Dok(("ResultSender", "false"), ("ResultFileType", "WORD"), ("VorlagenTypID", type), ("Reference", reference))).StatusCode);
             return (string)svc.Scalar("SELECT dokumentid FROM OnDoc_API_Dokumentreferenz WHERE referenz = @r", ("@r", reference));
         }
 
@@ -79,24 +73,24 @@ namespace OnDoc.Tests
         [Fact]
         public void ArchivDoc_and_ArchivDocFromIRIS_follow_the_procedures_state()
         {
-            Assert.Equal("\"EDK-BRIEF-1 archiviert\"", Post("API/ArchivDoc?dokumentid=EDK-BRIEF-1").Content.ReadAsStringAsync().Result);
+            Assert.Equal("\"EDK-BRIEF-1 archiviert\"", svc.Post("API/ArchivDoc?dokumentid=EDK-BRIEF-1").Content.ReadAsStringAsync().Result);
             Assert.NotNull(Handle("EDK-BRIEF-1"));
-            Assert.Equal("\"OFFEDK00800000000999 archiviert\"", Post("API/ArchivDocFromIRIS?dokumentid=OFFEDK00800000000999").Content.ReadAsStringAsync().Result);
-            Assert.Equal(HttpStatusCode.NotFound, Post("API/ArchivDoc?dokumentid=EDK-OFFICE-2").StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, Post("API/ArchivDocFromIRIS?dokumentid=EDK-UNBEKANNT-1").StatusCode);
-            Assert.Contains("vorgemerkt", Post("API/ArchivDocFromIRIS?dokumentid=EDK-OFFICE-1").Content.ReadAsStringAsync().Result);
+            Assert.Equal("\"OFFEDK00800000000999 archiviert\"", svc.Post("API/ArchivDocFromIRIS?dokumentid=OFFEDK00800000000999").Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.NotFound, svc.Post("API/ArchivDoc?dokumentid=EDK-OFFICE-2").StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, svc.Post("API/ArchivDocFromIRIS?dokumentid=EDK-UNBEKANNT-1").StatusCode);
+            Assert.Contains("vorgemerkt", svc.Post("API/ArchivDocFromIRIS?dokumentid=EDK-OFFICE-1").Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
         public void ArchivSBDoc_passes_the_body_to_the_slow_upload_and_logs_failures()
         {
             var body = new { dokumentTyp = "Serienbrief", dateiTyp = "pdf", dokumentDatei = Convert.ToBase64String(new byte[] { 37, 80, 68, 70 }), attributes = new[] { new { name = "Serienbrief Nr", value = "77" } } };
-            var ok = JsonDocument.Parse(Post("API/ArchivSBDoc?sbnr=77&intid=5&partnernr=4711&dokumentid=SB1", body).Content.ReadAsStringAsync().Result).RootElement;
+            var ok = JsonDocument.Parse(svc.Post("API/ArchivSBDoc?sbnr=77&intid=5&partnernr=4711&dokumentid=SB1", body).Content.ReadAsStringAsync().Result).RootElement;
             string handle = ok.GetProperty("response").GetString();
             Assert.Equal(JsonSerializer.Serialize(body), File.ReadAllText(Path.Combine(Archive, handle + ".json")));
             Assert.Equal(handle, Handle("SB_77_5"));
 
-            var refused = Post("API/ArchivSBDoc?sbnr=77&intid=6&partnernr=4711&dokumentid=SB1", new { x = 1 });
+            var refused = svc.Post("API/ArchivSBDoc?sbnr=77&intid=6&partnernr=4711&dokumentid=SB1", new { x = 1 });
             Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
             Assert.Equal(1L, svc.Scalar("SELECT error FROM OnDoc_IL_Log WHERE dokumentid = 'SB_77_6'"));
         }
@@ -107,18 +101,18 @@ namespace OnDoc.Tests
             using var c = svc.Client();
             string json = JsonSerializer.Deserialize<string>(c.GetStringAsync("api/json/load/demo").Result).Replace("CLM-DEMO-1", "CLM-A-1");
             Assert.Equal(HttpStatusCode.OK, c.PostAsync("API/CreateCLM", new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
-            var byClm = Post("API/ArchivDocIL", new { DokumentID = "CLM-A-1" });
+            var byClm = svc.Post("API/ArchivDocIL", new { DokumentID = "CLM-A-1" });
             Assert.Equal(HttpStatusCode.OK, byClm.StatusCode);
             Assert.Equal(1L, svc.Scalar("SELECT archiviert FROM ondoc_clm_dokumente WHERE clmdokumentid = 'CLM-A-1'"));
 
             var given = new { DokumentID = "", DokumenttypNr = "1", PartnerNr = "4711", DokumentDatum = "2026-12-13", DokumentType = "pdf", Dokument = Convert.ToBase64String(new byte[] { 37, 80, 68, 70 }),
                 Status = "", TGCreatedBy = "u1001", TGResponsible = "u1001", Reference = "R-1", Herkunftsapplikation = "Test" };
-            var answer = JsonDocument.Parse(Post("API/ArchivDocIL", given).Content.ReadAsStringAsync().Result).RootElement;
+            var answer = JsonDocument.Parse(svc.Post("API/ArchivDocIL", given).Content.ReadAsStringAsync().Result).RootElement;
             Assert.Equal("OK", answer.GetProperty("code").GetString());
             var stored = Directory.GetFiles(Archive, "*.json").Select(f => File.ReadAllText(f)).Last(t => t.Contains(answer.GetProperty("documentid").GetString()));
             Assert.Contains("Andrea Muster", stored);
 
-            var unknown = Post("API/ArchivDocIL", new { DokumentID = "CLM-GIBTSNICHT" });
+            var unknown = svc.Post("API/ArchivDocIL", new { DokumentID = "CLM-GIBTSNICHT" });
             Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
             Assert.Contains("ONDOC-ERR-ArchivDocIL-04", unknown.Content.ReadAsStringAsync().Result);
         }

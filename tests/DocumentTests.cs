@@ -19,8 +19,7 @@ namespace OnDoc.Tests
 
         private JsonElement Post(string url, object body, HttpStatusCode expected = HttpStatusCode.OK)
         {
-            using var c = svc.Client();
-            var r = c.PostAsync(url, Requests.Json(body)).Result;
+            var r = svc.Post(url, body);
             string text = r.Content.ReadAsStringAsync().Result;
             Assert.True(expected == r.StatusCode, text);
             return JsonDocument.Parse(text).RootElement;

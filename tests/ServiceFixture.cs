@@ -44,6 +44,13 @@ namespace OnDoc.Tests
             return client;
         }
 
+        // A POST as callers send it: the body as JSON, or an empty body.
+        public HttpResponseMessage Post(string url, object body = null)
+        {
+            using var c = Client();
+            return c.PostAsync(url, body == null ? new StringContent("") : Requests.Json(body)).Result;
+        }
+
         // What the SQL Server stand-in stores, read from its SQLite file to check a job's effect.
         public object Scalar(string sql, params (string name, object value)[] args)
         {
