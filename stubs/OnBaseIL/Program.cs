@@ -31,22 +31,19 @@ while (true)
         if (!json.TryGetProperty("attributes", out var attributes) || attributes.ValueKind != JsonValueKind.Array)
             throw new InvalidDataException("attributes fehlen");
         string handle;
-        lock (listener)
+        if (kind == "revision")
         {
-            if (kind == "revision")
-            {
-                handle = json.TryGetProperty("dokumentHandle", out var h) ? h.GetString() : "";
-                if (string.IsNullOrEmpty(handle) || !File.Exists(Path.Combine(folder, handle + ".json"))) { status = 404; throw new InvalidDataException("Handle " + handle + " unbekannt"); }
-                File.WriteAllText(Path.Combine(folder, $"{handle}.rev{Directory.GetFiles(folder, handle + ".rev*.json").Length + 1}.json"), body);
-            }
-            else
-            {
-                handle = (next++).ToString();
-                File.WriteAllText(Path.Combine(folder, handle + ".json"), body);
-            }
-            string type = json.TryGetProperty("dateiTyp", out var t) && t.ValueKind == JsonValueKind.String && t.GetString() != "" ? t.GetString().ToLowerInvariant() : "bin";
-            File.WriteAllBytes(Path.Combine(folder, $"{handle}-{DateTime.Now:yyyyMMddHHmmssfff}.{type}"), document);
+            handle = json.TryGetProperty("dokumentHandle", out var h) ? h.GetString() : "";
+            if (string.IsNullOrEmpty(handle) || !File.Exists(Path.Combine(folder, handle + ".json"))) { status = 404; throw new InvalidDataException("Handle " + handle + " unbekannt"); }
+            File.WriteAllText(Path.Combine(folder, $"{handle}.rev{Directory.GetFiles(folder, handle + ".rev*.json").Length + 1}.json"), body);
         }
+        else
+        {
+            handle = (next++).ToString();
+            File.WriteAllText(Path.Combine(folder, handle + ".json"), body);
+        }
+        string type = json.TryGetProperty("dateiTyp", out var t) && t.ValueKind == JsonValueKind.String && t.GetString() != "" ? t.GetString().ToLowerInvariant() : "bin";
+        File.WriteAllBytes(Path.Combine(folder, $"{handle}-{DateTime.Now:yyyyMMddHHmmssfff}.{type}"), document);
         answer = handle;
     }
     catch (Exception e) when (e is JsonException or FormatException or InvalidDataException or InvalidOperationException)
