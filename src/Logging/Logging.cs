@@ -5,9 +5,9 @@ namespace Logging
 {
     // The document service's log: each entry goes to System.Diagnostics.Trace, whose listener in
     // Web.config writes it to a file under App_Data.
-    internal static class LogWriter
+    public static class LogWriter
     {
-        internal static void Write(string level, string source, string message, params string[] ids)
+        public static void Write(string level, string source, string message, params string[] ids)
         {
             Trace.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " | " + level + " | " + source + " | " + string.Join(" | ", ids) + " | " + message);
             Trace.Flush();

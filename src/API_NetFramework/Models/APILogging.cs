@@ -1,11 +1,10 @@
-using System;
-using System.Diagnostics;
 using System.Net.Http;
+using Logging;
 
 namespace API_NetFramework.Models
 {
-    // Writes the API's log entries with time, level, the request's method and URL, through
-    // System.Diagnostics.Trace (the listener in Web.config writes them under App_Data).
+    // Writes the API's log entries with their level and the request's method and URL through the
+    // service's log (Logging.LogWriter).
     public static class APILogging
     {
         public static void Log(HttpRequestMessage request, string message, LogLevelType level)
@@ -20,8 +19,7 @@ namespace API_NetFramework.Models
 
         private static void Write(HttpRequestMessage request, LogLevelType level, string message)
         {
-            Trace.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " | " + level + " | API | " + request?.Method + " " + request?.RequestUri + " | " + message);
-            Trace.Flush();
+            LogWriter.Write(level.ToString(), "API", message, request?.Method + " " + request?.RequestUri);
         }
     }
 }
